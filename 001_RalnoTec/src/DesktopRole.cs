@@ -34,7 +34,7 @@ namespace RalnoTec
             Uri download;
             return Uri.TryCreate(address, UriKind.Absolute, out download) &&
                 download.Scheme == Uri.UriSchemeHttps && download.IsDefaultPort &&
-                download.IdnHost == "solderel.my.id" && download.UserInfo.Length == 0 &&
+                download.IdnHost == Zone() && download.UserInfo.Length == 0 &&
                 download.Query.Length == 0 && download.Fragment.Length == 0 &&
                 Regex.IsMatch(download.AbsolutePath, @"\A/unduh/kc-kasir-(desktop|mobile|selling|stok)\z");
         }

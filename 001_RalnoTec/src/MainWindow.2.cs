@@ -98,7 +98,7 @@ namespace RalnoTec {
      }
     } finally { clipboardAck = null; } } }
   async Task InstallInvoicePrintBridgeAsync(Microsoft.Web.WebView2.WinForms.WebView2 web, Form owner) {
-   await InstallLabelPrintBridgeAsync(web, owner);
+   await AttachLabelPrintingAsync(web, owner);
    web.CoreWebView2.Settings.IsWebMessageEnabled = true;
    web.CoreWebView2.WebMessageReceived += delegate(object sender, CoreWebView2WebMessageReceivedEventArgs message) {
     // Messages are acted on only when both the sender and the view's current page are invoice
@@ -110,7 +110,7 @@ namespace RalnoTec {
     string command;
     try { command = message.TryGetWebMessageAsString(); } catch { return; }
     if (command == "kc-close-invoice") { BeginInvoke(new Action(() => ReturnFromInvoice(owner))); return; }
-    if (command == "kc-print-invoice") BeginInvoke(new Action(async () => await PrintInvoiceOrBrowserAsync(web, owner))); };
+    if (command == "kc-print-invoice") BeginInvoke(new Action(async () => await PrintInvoiceDocumentAsync(web, owner))); };
    web.CoreWebView2.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs navigation) {
     Uri target;
     if (!shuttingDown && IsInvoiceAddress(web.CoreWebView2.Source) && IsLocal(navigation.Uri) &&

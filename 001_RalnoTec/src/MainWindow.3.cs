@@ -76,7 +76,7 @@ sealed partial class MainWindow : Form {
  }
  async Task PrintInvoiceDocumentAsync(WebView2 web,Form owner) {
  if(shuttingDown||owner.IsDisposed||web.IsDisposed)return;
- if(IsLabelAddress(web.CoreWebView2.Source))await PrintLabelAsync(web,owner);
+ if(IsLabelAddress(web.CoreWebView2.Source))await PrintLabelOnceAsync(web,owner);
  else if(!IsInvoiceAddress(web.CoreWebView2.Source))web.CoreWebView2.ShowPrintUI(CoreWebView2PrintDialogKind.Browser);
  else{
  DateTime started;
@@ -96,7 +96,7 @@ sealed partial class MainWindow : Form {
  // 80.01 mm, which must match WidthMm within 0.001.
  if(print.MediaSize!=CoreWebView2PrintMediaSize.Custom||Math.Abs(print.PageWidth*25.4-paper.WidthMm)>0.001||Math.Abs(print.PageHeight*25.4-paper.HeightMm)>0.001)throw new InvalidOperationException("Native paper settings did not retain the configured dimensions.");
  status=await InvoicePrintQueue.RunAsync(() => AssertInvoicePrintCanStartAsync(),cancellation.Token);
- await web.CoreWebView2.ExecuteScriptAsync("window.__kcNativePrint=Object.assign("+serializer.Serialize(new{printerName,format=paper.Format,widthMm=paper.WidthMm,heightMm=paper.HeightMm,available=true,matched=preferencesReady})+",{calls:(window.__kcNativePrint?.calls||0)+1})");}
+ await web.CoreWebView2.ExecuteScriptAsync("window.__kcNativePrint=Object.assign("+serializer.Serialize(new{printerName,format=paper.Format,widthMm=paper.WidthMm,heightMm=paper.HeightMm,available=true,nativePaperValidated=preferencesReady,direct=true})+",{calls:(window.__kcNativePrint?.calls||0)+1})");}
  else{status=await InvoicePrintQueue.RunAsync(async()=>{if(shuttingDown||owner.IsDisposed||web.IsDisposed||!string.Equals(invoiceAddress,web.CoreWebView2.Source,StringComparison.Ordinal))throw new InvalidOperationException("Faktur berubah sebelum dicetak. Buka kembali faktur yang ingin dicetak.");submitted=true;return await web.CoreWebView2.PrintAsync(invoicePrint.Settings);},cancellation.Token);
 }
  // PrinterUnavailable means nothing reached the printer, so the message says the invoice was not

@@ -17,7 +17,7 @@ internal sealed partial class MainWindow : Form
     {
         web.CoreWebView2.NavigationCompleted += async (_, _) =>
         {
-            try { await PopulateLabelPrintersAsync(web); }
+            try { await RefreshPrinters(web); }
             catch (Exception error)
             { Log("Label printer list: " + error.Message); }
         };
@@ -36,11 +36,11 @@ internal sealed partial class MainWindow : Form
             // Handlers run through BeginInvoke so the event returns first and the work runs on the
             // form's thread.
             if (message == "kc-print-label")
-                BeginInvoke(new Action(async () => await PrintLabelAsync(web, owner)));
+                BeginInvoke(new Action(async () => await PrintLabelOnceAsync(web, owner)));
             else if (message == "kc-label-advanced")
-                BeginInvoke(new Action(async () => await LabelPrinterPreferencesAsync(web, owner)));
+                BeginInvoke(new Action(async () => await SelectLabelPrinterAsync(web)));
             else if (message == "kc-label-printer-selected")
-                BeginInvoke(new Action(async () => await InspectLabelPrinterAsync(web)));
+                BeginInvoke(new Action(async () => await FitLabelBeforePrinting(web)));
         };
         owner.FormClosing += (sender, e) =>
         {

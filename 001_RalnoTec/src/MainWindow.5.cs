@@ -41,7 +41,7 @@ namespace RalnoTec
                 // on.
                 await web.CoreWebView2.ExecuteScriptAsync("window.__kcLabelFitRequest=" + (pendingFit + 1) + ";window.__kcLabelPrintBusy=true;document.querySelectorAll('[data-print],[data-label-printer],[data-label-advanced]').forEach(e=>e.disabled=true)");
                 var json = new JavaScriptSerializer();
-                Dictionary<string, object> config = await ReadLabelDocumentAsync(web, false);
+                Dictionary<string, object> config = await LabelPaperStateAsync(web, false);
                 LabelPaper paper = LabelPaperFrom(config);
                 printer = Convert.ToString(config["printer"]);
                 ValidateLabelPrinter(printer, output != null);
@@ -60,7 +60,7 @@ namespace RalnoTec
                     if (output != null)
                         bounds = LabelTestMedia(paper);
                     else
-                        bounds = await Task.Run(() => PhysicalLabelMediaBounds(printer), cancellation.Token);
+                        bounds = await Task.Run(() => PhysicalLabelMediaBounds(printer, paper), cancellation.Token);
                     // The media query runs on a worker thread, so the page is checked again after
                     // it returns.
                     if (owner.IsDisposed || !await CurrentLabelPrinterAsync(web, address, printer))
@@ -68,7 +68,7 @@ namespace RalnoTec
                     Dictionary<string, object> fitted = await FitLabelPreviewAsync(web, address, printer, bounds, pendingFit + 1, true);
                     // The fit changes the document, so the paper is read again before it is
                     // checked against the media bounds.
-                    paper = LabelPaperFrom(await ReadLabelDocumentAsync(web, true));
+                    paper = LabelPaperFrom(await LabelPaperStateAsync(web, true));
                     paper.ValidateMedia(bounds);
                     if (owner.IsDisposed || !await CurrentLabelPrinterAsync(web, address, printer))
                         throw new InvalidOperationException("Pratinjau atau printer label berubah sebelum dicetak.");
@@ -91,7 +91,7 @@ namespace RalnoTec
                         submitted = true;
                         labelSelfTestSubmissions++;
                         await Task.Delay(80);
-                        await web.CoreWebView2.ExecuteScriptAsync("window.__kcNativeLabelPrint=Object.assign(" + json.Serialize(new { printer, width = paper.WidthMm, height = paper.HeightMm, pages = paper.PageCount, duplex = false, copies = 1, top = 0 }) + ",{calls:(window.__kcNativeLabelPrint?.calls||0)+1})");
+                        await web.CoreWebView2.ExecuteScriptAsync("window.__kcNativeLabelPrint=Object.assign(" + json.Serialize(new { printer, widthMm = paper.WidthMm, heightMm = paper.HeightMm, pages = paper.PageCount, headers = print.ShouldPrintHeaderAndFooter, scale = print.ScaleFactor, margins = print.MarginTop + print.MarginBottom + print.MarginLeft + print.MarginRight, copies = print.Copies }) + ",{calls:(window.__kcNativeLabelPrint?.calls||0)+1})");
                         return labelSelfTestResult;
                     }
                     Log("Label " + LabelPaper.Mm(paper.WidthMm) + "x" + LabelPaper.Mm(paper.HeightMm) + "mm; " + paper.PageCount + " halaman; printer " + printer + "; area " + LabelPaper.Mm(bounds.PrintableWidthMm) + "x" + LabelPaper.Mm(bounds.PrintableHeightMm) + "mm");

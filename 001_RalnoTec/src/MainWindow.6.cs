@@ -56,7 +56,7 @@ namespace RalnoTec
 			await labelView.CoreWebView2.ExecuteScriptAsync("window.print()");
 			await WaitForAsync("window.__kcLabelPopup.__kcNativeLabelPrint?.calls===2&&window.__kcLabelPopup.document.querySelector('.label-print-status')?.textContent.includes('belum dikirim')",
 				"label printer unavailable remains visible");
-			await InspectLabelPrinterAsync(labelView);
+			await FitLabelBeforePrinting(labelView);
 			labelSelfTestResult = CoreWebView2PrintStatus.OtherError;
 			await Task.Delay(1600);
 			await labelView.CoreWebView2.ExecuteScriptAsync("window.print()");
@@ -83,7 +83,7 @@ namespace RalnoTec
 				await WaitForAsync("window.__kcLabelPopup.document.querySelector('.label-print-status')?.textContent.includes('Periksa pratinjau lalu Cetak')",
 					"changed driver updates label preview before submission");
 				if (labelSelfTestSubmissions != calls) throw new InvalidOperationException("A changed printer fit submitted before preview review.");
-				Dictionary<string, object> changed = await ReadLabelDocumentAsync(labelView, true);
+				Dictionary<string, object> changed = await LabelPaperStateAsync(labelView, true);
 				LabelPaper fit = LabelPaperFrom(changed);
 				// The refreshed preview must still match the reported media before size and page
 				// count are compared.

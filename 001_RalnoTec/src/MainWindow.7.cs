@@ -50,7 +50,7 @@ namespace RalnoTec {
             cancellation.Token.ThrowIfCancellationRequested();
             Configure(view, this, false);
             if (!Secondary) {
-                await InstallInvoiceShareBridgeAsync();
+                await ConfigureWebView();
                 await InstallAttachmentPasteBridgeAsync();
             }
             // The kcDesktop flag is defined only on documents from the app origin, and it is made
@@ -81,12 +81,12 @@ namespace RalnoTec {
             if (output != null) {
                 if (Environment.GetEnvironmentVariable(
                     "RALNOTEC_SECONDARY_UI_TEST") == "1") {
-                    await SecondarySelfTestAsync();
+                    await RunReplacementTestAsync();
                 } else if (Environment.GetEnvironmentVariable(
                     "RALNOTEC_SELLING_UI_TEST") == "1") {
-                    await SellingSelfTestAsync();
+                    await RunSellingVisualTest();
                 } else {
-                    await SelfTestAsync();
+                    await RunTests();
                 }
             }
             } catch (OperationCanceledException) {
@@ -255,8 +255,8 @@ namespace RalnoTec {
                 StartInfo = startInfo,
                 EnableRaisingEvents = true
             };
-            host.ErrorDataReceived += dd;
-            host.Exited += de;
+            host.ErrorDataReceived += OnHostOutput;
+            host.Exited += OnHostExited;
             if (!host.Start()) {
                 throw new InvalidOperationException("Layanan data KC Kasir gagal dijalankan.");
             }

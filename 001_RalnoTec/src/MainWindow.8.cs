@@ -106,7 +106,7 @@ namespace RalnoTec
                     ToggleFullScreen();
             }
             else if (key == (Keys.P | Keys.Control))
-                await PrintInvoiceOrBrowserAsync(web, owner);
+                await PrintInvoiceDocumentAsync(web, owner);
             else if (key == (Keys.Oemplus | Keys.Control) || key == (Keys.Add | Keys.Control))
                 web.ZoomFactor = Math.Min(2, web.ZoomFactor + 0.1);
             else if (key == (Keys.OemMinus | Keys.Control) || key == (Keys.Subtract | Keys.Control))

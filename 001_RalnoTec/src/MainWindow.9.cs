@@ -33,7 +33,7 @@ namespace RalnoTec
             }
             try
             {
-                if(output!=null&&!await ConfirmLeaveAsync("menutup aplikasi")){return;}
+                if(output==null&&!await ConfirmLeaveAsync("menutup aplikasi")){return;}
                 shuttingDown=true; cancellation.Cancel(); ready=false;
                 if(sellingPrinter!=null){sellingPrinter.Dispose();sellingPrinter=null;}
                 foreach(var f in popups.ToArray())f.Close();
@@ -56,7 +56,7 @@ namespace RalnoTec
             finally{closePending=false;}
         }
 
-        private async Task WaitForScriptAsync(string expression,string label)
+        private async Task WaitForAsync(string expression,string label)
         {
             var sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < 15000)

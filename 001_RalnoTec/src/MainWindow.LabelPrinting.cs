@@ -47,7 +47,7 @@ internal sealed partial class MainWindow
                 if (process is not null)
                     await Task.Run(() => process.WaitForExit());
             }
-            await InspectLabelPrinterAsync(web);
+            await FitLabelBeforePrinting(web);
         }
         catch (Exception e)
         {

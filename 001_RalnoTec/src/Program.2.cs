@@ -56,7 +56,7 @@ namespace RalnoTec {
 				// from older requests as stale; the print-busy flag is reset for this run.
 				string invalidateScript = "window.__kcLabelFitRequest=" + version + ";window.__kcLabelPrintBusy=false";
 				await web.CoreWebView2.ExecuteScriptAsync(invalidateScript);
-				var document = await ReadLabelDocumentAsync(web, false);
+				var document = await LabelPaperStateAsync(web, false);
 				printer = Convert.ToString(document["printer"]);
 				// With no printer chosen, nothing is fitted and no status is shown.
 				if (String.IsNullOrWhiteSpace(printer)) return;
@@ -75,7 +75,7 @@ namespace RalnoTec {
 				var fitted = await FitLabelPreviewAsync(web, address, printer, bounds, version, false);
 				if (!labelFitRequests.TryGetValue(web, out initialRequest) || initialRequest != version || labelPrints.Contains(web)) return;
 				if (!await CurrentLabelPrinterAsync(web, address, printer)) return;
-				var fittedDocument = await ReadLabelDocumentAsync(web, true);
+				var fittedDocument = await LabelPaperStateAsync(web, true);
 				LabelPaper fittedPaper = LabelPaperFrom(fittedDocument);
 				// The fitted page is read back and checked against the measured bounds, so a fit
 				// that still overflows the printable area fails here.

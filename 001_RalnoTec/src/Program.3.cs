@@ -160,8 +160,8 @@ namespace RalnoTec
             await Task.Delay(300);
             if (blockedNavigations <= beforeBlocked) throw new InvalidOperationException("External popup was not blocked");
             steps.Add("External navigation blocked without launching browser");
-            await LabelPrintingSelfTestAsync();
-            await RevisionSelfTestAsync();
+            await RunLabelTestAsync();
+            await RunRevisionTestAsync();
             FinishTest(true, null);
         }
     }
