@@ -1,0 +1,169 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web.Script.Serialization;
+using Xunit;
+
+// Each desktop program runs its own window, browser and data service: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The desktop's jobs run the way a user runs them: the built RalnoTec.exe under Mono, on the
+// display that the test command's xvfb-run provides, with the stand-ins of stubs/.
+public class DesktopJobsTests
+{
+    internal static string Root
+    {
+        get
+        {
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(folder.FullName, "001_RalnoTec"))) folder = folder.Parent;
+            return folder.FullName;
+        }
+    }
+
+    internal static string NewFolder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "kc-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    internal static Process Run(string file, string arguments, IDictionary<string, string> environment = null)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + file + "\" " + arguments) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(file) };
+        if (environment != null) foreach (var pair in environment) start.EnvironmentVariables[pair.Key] = pair.Value;
+        return Process.Start(start);
+    }
+
+    static string Exe { get { return Path.Combine(Root, "001_RalnoTec", "bin", "Debug", "RalnoTec.exe"); } }
+
+    // xdotool finds a window of the test's display by its title; the answer is its id, or "".
+    internal static string Window(string title, int seconds)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.Elapsed.TotalSeconds < seconds)
+        {
+            var search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string found = search.StandardOutput.ReadToEnd().Trim();
+            search.WaitForExit();
+            if (found.Length != 0) return found.Split('\n')[0];
+            Thread.Sleep(250);
+        }
+        return "";
+    }
+
+    internal static void Keys(string window, string keys)
+    {
+        Process.Start(new ProcessStartInfo("xdotool", "windowfocus --sync " + window + " key " + keys) { UseShellExecute = false }).WaitForExit();
+    }
+
+    static Dictionary<string, object> SelfTest(string variable, out string result)
+    {
+        result = Path.Combine(NewFolder(), "result.json");
+        var environment = new Dictionary<string, string> { { "RALNOTEC_SECONDARY_UI_TEST", "" }, { "RALNOTEC_SELLING_UI_TEST", "" } };
+        if (variable != null) environment[variable] = "1";
+        using (Process desktop = Run(Exe, "--self-test \"" + result + "\"", environment))
+        {
+            Assert.True(desktop.WaitForExit(900000), "self-test did not finish");
+            var answer = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(result));
+            Assert.True((bool)answer["ok"], Convert.ToString(answer["error"]));
+            Assert.Equal(0, desktop.ExitCode);
+            return answer;
+        }
+    }
+
+    static List<string> Steps(Dictionary<string, object> answer)
+    {
+        return ((IEnumerable)answer["steps"]).Cast<object>().Select(Convert.ToString).ToList();
+    }
+
+    [Fact]
+    public void SelfTestRunsTheCashierInvoiceShareLabelAndRevisionChecks()
+    {
+        string result;
+        List<string> steps = Steps(SelfTest(null, out result));
+        foreach (string expected in new[] { "Initial setup UI rendered", "Windows share data package", "58 mm receipt", "direct printer failure remains visible", "Blob report CSV download", "External navigation blocked", "3 pages of 110x18 mm", "Tutup closes only the label window" })
+            Assert.Contains(steps, step => step.Contains(expected));
+        string folder = Path.GetDirectoryName(result);
+        Assert.True(File.Exists(Path.Combine(folder, "result.png")));
+        Assert.Contains("\"navigationSucceeded\":true", File.ReadAllText(Path.Combine(folder, "result.invoice-preview.json")));
+        Assert.True(File.ReadAllLines(Path.Combine(folder, "result.viewports.jsonl")).Length >= 5);
+    }
+
+    [Fact]
+    public void SecondPcSelfTestSignsInThroughTheStoreGateway()
+    {
+        string result;
+        List<string> steps = Steps(SelfTest("RALNOTEC_SECONDARY_UI_TEST", out result));
+        Assert.Contains(steps, step => step.Contains("WebView loaded PC kedua through the gateway"));
+    }
+
+    [Fact]
+    public void SellingSelfTestRecordsASaleAtPhoneAndTabletSizes()
+    {
+        string result;
+        List<string> steps = Steps(SelfTest("RALNOTEC_SELLING_UI_TEST", out result));
+        Assert.Contains(steps, step => step.StartsWith("Selling phone/tablet"));
+        Assert.True(Directory.GetFiles(Path.GetDirectoryName(result), "result-*.png").Length >= 2);
+    }
+
+    [Fact]
+    public void BadArgumentsAreRefusedWithTheMessageAndExitOne()
+    {
+        using (Process desktop = Run(Exe, "--self-test relative.json"))
+        {
+            string box = Window("KC Kasir", 60);
+            Assert.NotEqual("", box);
+            Assert.False(desktop.HasExited);
+            Keys(box, "Return");
+            Assert.True(desktop.WaitForExit(30000));
+            Assert.Equal(1, desktop.ExitCode);
+        }
+    }
+
+    [Fact]
+    public void FirstStartAsksTheRoleSavesItAndShowsTheStore()
+    {
+        string data = NewFolder();
+        using (Process desktop = Run(Exe, "", new Dictionary<string, string> { { "RALNOTEC_DATA_DIR", data } }))
+        {
+            try
+            {
+                string dialog = Window("Siapkan KC Kasir", 60);
+                Assert.NotEqual("", dialog);
+                // "PC utama" is chosen by default; Enter presses Lanjutkan.
+                Keys(dialog, "Return");
+                string saved = Path.Combine(data, "desktop-role.json");
+                var watch = Stopwatch.StartNew();
+                while (!File.Exists(saved) && watch.Elapsed.TotalSeconds < 30) Thread.Sleep(200);
+                Assert.Contains("\"role\":\"primary\"", File.ReadAllText(saved));
+                // The browser profile is made only once the data service answered ready.
+                while (!Directory.Exists(Path.Combine(data, "DesktopProfile")) && watch.Elapsed.TotalSeconds < 60) Thread.Sleep(200);
+                Assert.True(Directory.Exists(Path.Combine(data, "DesktopProfile")));
+            }
+            finally { if (!desktop.HasExited) desktop.Kill(); }
+        }
+    }
+
+    [Fact]
+    public void SimulationRunsOnItsOwnIsolatedFolder()
+    {
+        string data = NewFolder();
+        File.WriteAllText(Path.Combine(data, "desktop-role.json"), "{\"role\":\"primary\"}");
+        using (Process desktop = Run(Exe, "--test-data-dir \"" + data + "\""))
+        {
+            try
+            {
+                Assert.NotEqual("", Window("SIMULASI", 60));
+                var watch = Stopwatch.StartNew();
+                while (!Directory.Exists(Path.Combine(data, "DesktopProfile")) && watch.Elapsed.TotalSeconds < 60) Thread.Sleep(200);
+                Assert.True(Directory.Exists(Path.Combine(data, "DesktopProfile")));
+            }
+            finally { if (!desktop.HasExited) desktop.Kill(); }
+        }
+    }
+}
