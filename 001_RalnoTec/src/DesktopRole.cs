@@ -202,7 +202,7 @@ namespace RalnoTec
                 var title = new Label { Text = "Bagaimana PC ini digunakan?", Font = new Font(owner.Font, FontStyle.Bold), AutoSize = true };
                 var primary = new RadioButton { Text = "PC utama — simpan data toko di PC ini", Checked = true, AutoSize = true };
                 var secondary = new RadioButton { Text = "PC kedua — gunakan data dari PC utama", AutoSize = true };
-                var label = new Label { Text = "Kode toko dari Akun & langganan di PC utama", AutoSize = true };
+                var label = new Label { Text = "Kode toko dari Akun & langganan di PC utama", AutoSize = true, UseMnemonic = false };
                 // MaxLength 15 fits "KC-" plus 12 characters.
                 var code = new TextBox { Width = 396, MaxLength = 15,
                     CharacterCasing = CharacterCasing.Upper, Enabled = false };
