@@ -41,24 +41,26 @@ public class DesktopJobsTests
 
     static string Exe { get { return Path.Combine(Root, "001_RalnoTec", "bin", "Debug", "RalnoTec.exe"); } }
 
-    // xdotool finds a window of the test's display by its title; the answer is its id, or "".
+    // xdotool finds the shown windows of the test's display by their title: their ids, one a line, or "".
     internal static string Window(string title, int seconds)
     {
         var watch = Stopwatch.StartNew();
         while (watch.Elapsed.TotalSeconds < seconds)
         {
-            var search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             string found = search.StandardOutput.ReadToEnd().Trim();
             search.WaitForExit();
-            if (found.Length != 0) return found.Split('\n')[0];
+            if (found.Length != 0) return found;
             Thread.Sleep(250);
         }
         return "";
     }
 
-    internal static void Keys(string window, string keys)
+    // The keys go to each window that the search found, as a person pressing them there.
+    internal static void Keys(string windows, string keys)
     {
-        Process.Start(new ProcessStartInfo("xdotool", "windowfocus --sync " + window + " key " + keys) { UseShellExecute = false }).WaitForExit();
+        foreach (string window in windows.Split('\n'))
+            Process.Start(new ProcessStartInfo("xdotool", "windowfocus --sync " + window + " key " + keys) { UseShellExecute = false }).WaitForExit();
     }
 
     static Dictionary<string, object> SelfTest(string variable, out string result)
