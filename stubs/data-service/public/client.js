@@ -25,19 +25,5 @@ async function start() {
       h('div', { class: 'scroll' }, h('table', { class: 'inventory' }, h('thead', {}, h('tr', {}, ['', 'SKU', 'Nama', 'Stok', 'Harga'].map((t) => h('th', {}, t)))), table))))));
   fill();
 }
-function login(s) {
-  const form = h('form', { class: 'card login-card' }, mark,
-    h('h1', {}, 'KC Kasir · PC kedua'), h('p', {}, s.storeName),
-    h('label', { class: 'field' }, h('span', {}, 'Nama pengguna'), h('input', { name: 'username', autocomplete: 'username', required: true })),
-    h('label', { class: 'field' }, h('span', {}, 'Kata sandi'), h('input', { name: 'password', type: 'password', autocomplete: 'current-password', required: true })),
-    h('button', { type: 'submit', class: 'primary' }, 'Masuk'), h('p', { class: 'error' }));
-  form.onsubmit = async (e) => {
-    e.preventDefault();
-    try {
-      await api('api/login', { method: 'POST', body: JSON.stringify({ username: form.username.value, password: form.password.value }) });
-      await start();
-    } catch (x) { $('.error', form).textContent = x.message; }
-  };
-  root.replaceChildren(h('div', { class: 'center' }, form));
-}
+function login(s) { KCLogin(mark, 'KC Kasir · PC kedua', s.storeName, start); }
 start().catch((e) => root.replaceChildren(h('p', { class: 'error' }, 'PC utama belum dapat dihubungi: ' + e.message)));

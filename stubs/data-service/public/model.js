@@ -37,3 +37,19 @@ window.h = (tag, attrs, ...kids) => {
   for (const k of kids.flat()) if (k != null && k !== false) e.append(k);
   return e;
 };
+// The sign-in card of the Selling and second-PC apps; a signed-in user goes on to start().
+window.KCLogin = (mark, title, storeName, start) => {
+  const form = h('form', { class: 'card login-card' }, mark,
+    h('h1', {}, title), h('p', {}, storeName),
+    h('label', { class: 'field' }, h('span', {}, 'Nama pengguna'), h('input', { name: 'username', autocomplete: 'username', required: true })),
+    h('label', { class: 'field' }, h('span', {}, 'Kata sandi'), h('input', { name: 'password', type: 'password', autocomplete: 'current-password', required: true })),
+    h('button', { type: 'submit', class: 'primary' }, 'Masuk'), h('p', { class: 'error' }));
+  form.onsubmit = async (e) => {
+    e.preventDefault();
+    try {
+      await api('api/login', { method: 'POST', body: JSON.stringify({ username: form.username.value, password: form.password.value }) });
+      await start();
+    } catch (x) { form.querySelector('.error').textContent = x.message; }
+  };
+  document.querySelector('#app').replaceChildren(h('div', { class: 'center' }, form));
+};

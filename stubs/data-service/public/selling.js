@@ -11,21 +11,7 @@ async function start() {
   sell.products = await api('api/products');
   render();
 }
-function login(s) {
-  const form = h('form', { class: 'card login-card' }, h('img', { class: 'brand-mark', src: KCMedia.brand, alt: '' }),
-    h('h1', {}, 'KC Selling'), h('p', {}, s.storeName),
-    h('label', { class: 'field' }, h('span', {}, 'Nama pengguna'), h('input', { name: 'username', autocomplete: 'username', required: true })),
-    h('label', { class: 'field' }, h('span', {}, 'Kata sandi'), h('input', { name: 'password', type: 'password', autocomplete: 'current-password', required: true })),
-    h('button', { type: 'submit', class: 'primary' }, 'Masuk'), h('p', { class: 'error' }));
-  form.onsubmit = async (e) => {
-    e.preventDefault();
-    try {
-      await api('api/login', { method: 'POST', body: JSON.stringify({ username: form.username.value, password: form.password.value }) });
-      await start();
-    } catch (x) { $('.error', form).textContent = x.message; }
-  };
-  root.replaceChildren(h('div', { class: 'center' }, form));
-}
+function login(s) { KCLogin(h('img', { class: 'brand-mark', src: KCMedia.brand, alt: '' }), 'KC Selling', s.storeName, start); }
 function render() {
   root.replaceChildren(h('div', { class: 'app' },
     h('header', { class: 'topbar' }, h('img', { class: 'brand-mark', src: KCMedia.brand, alt: '' }), h('strong', {}, 'KC Selling'),
