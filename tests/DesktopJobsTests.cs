@@ -4,6 +4,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -167,5 +170,64 @@ public class DesktopJobsTests
             }
             finally { if (!desktop.HasExited) desktop.Kill(); }
         }
+    }
+
+    // J12: a Selling sale on the main PC queues a receipt; the desktop's background worker claims
+    // it and prints it on the configured CUPS printer.
+    [Fact]
+    public void BackgroundWorkerPrintsASellingReceiptOnTheConfiguredPrinter()
+    {
+        string data = NewFolder(), spool = "/var/spool/kc-printers/KC_Thermal_58";
+        Assert.True(Directory.Exists(spool), "run stubs/printer/setup.sh");
+        int printed = Directory.GetFiles(spool).Length;
+        File.WriteAllText(Path.Combine(data, "desktop-role.json"), "{\"role\":\"primary\"}");
+        using (Process desktop = Run(Exe, "", new Dictionary<string, string> { { "RALNOTEC_DATA_DIR", data } }))
+        using (var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), UseProxy = false }))
+        {
+            try
+            {
+                client.BaseAddress = new Uri("http://127.0.0.1:" + ServicePort(desktop.Id) + "/");
+                client.DefaultRequestHeaders.Add("X-KC-Request", "1");
+                Func<string, string, string, Dictionary<string, object>> send = (method, path, body) =>
+                {
+                    var request = new HttpRequestMessage(new HttpMethod(method), path) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+                    using (HttpResponseMessage response = client.SendAsync(request).Result)
+                    {
+                        string text = response.Content.ReadAsStringAsync().Result;
+                        Assert.True(response.IsSuccessStatusCode, path + ": " + text);
+                        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
+                    }
+                };
+                send("POST", "api/setup", "{\"username\":\"pemilik\",\"password\":\"rahasia-uji\"}");
+                send("PATCH", "api/settings", "{\"invoicePrinterName\":\"KC_Thermal_58\",\"receiptFormat\":\"58mm\",\"directPrintReceipt\":true,\"autoPrintReceipt\":false}");
+                send("POST", "api/users", "{\"username\":\"pramuniaga\",\"password\":\"rahasia-uji\",\"permissions\":[\"customSales\"],\"apps\":[]}");
+                object product = send("POST", "api/products", "{\"sku\":\"SELL-1\",\"name\":\"Barang Selling\",\"price\":12000,\"costPrice\":8000,\"initialStock\":5}")["id"];
+                send("POST", "selling/api/login", "{\"username\":\"pramuniaga\",\"password\":\"rahasia-uji\"}");
+                send("POST", "selling/api/sales", "{\"items\":[{\"productId\":" + product + ",\"quantity\":1}]}");
+                var watch = Stopwatch.StartNew();
+                while (Directory.GetFiles(spool).Length == printed && watch.Elapsed.TotalSeconds < 90) Thread.Sleep(500);
+                Assert.True(Directory.GetFiles(spool).Length > printed, "no receipt reached the printer");
+            }
+            finally { if (!desktop.HasExited) desktop.Kill(); }
+        }
+    }
+
+    // The data service is the desktop's node child; its loopback port is read from ss.
+    static int ServicePort(int desktop)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.Elapsed.TotalSeconds < 60)
+        {
+            var children = Process.Start(new ProcessStartInfo("pgrep", "-P " + desktop + " node") { UseShellExecute = false, RedirectStandardOutput = true });
+            string node = children.StandardOutput.ReadToEnd().Trim();
+            if (node.Length != 0)
+            {
+                var sockets = Process.Start(new ProcessStartInfo("ss", "-ltnpH") { UseShellExecute = false, RedirectStandardOutput = true });
+                string line = sockets.StandardOutput.ReadToEnd().Split('\n').FirstOrDefault(l => l.Contains("pid=" + node.Split('\n')[0] + ","));
+                if (line != null) return int.Parse(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[3].Split(':').Last());
+            }
+            Thread.Sleep(250);
+        }
+        throw new TimeoutException("data service did not start");
     }
 }

@@ -28,7 +28,6 @@ namespace RalnoTec {
             recentLabelPrints = new Dictionary<WebView2, DateTime>();
             labelFitRequests = new Dictionary<WebView2, int>();
             labelFitReviews = new Dictionary<WebView2, string>();
-            invoiceSelfTestResult = labelSelfTestResult = CoreWebView2PrintStatus.Succeeded;
             Text = "KC Kasir" + (isolated ? " — SIMULASI" : "");
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(1280, 800);
