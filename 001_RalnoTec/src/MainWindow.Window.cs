@@ -188,11 +188,13 @@ namespace RalnoTec {
         /// JSON has no Infinity or NaN, so the page's unreadable numbers arrive as null; they are
         /// passed on as NaN for the LabelPaper constructor to refuse.
         /// </summary>
+        private static double Number(Dictionary<string, object> fields, string key, double missing) {
+            object value;
+            return fields.TryGetValue(key, out value) && value != null ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : missing;
+        }
+
         private static LabelPaper LabelPaperFrom(Dictionary<string, object> document) {
-            Func<string, double> number = key => {
-                object value;
-                return document.TryGetValue(key, out value) && value != null ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : double.NaN;
-            };
+            Func<string, double> number = key => Number(document, key, double.NaN);
             double pages = number("pages"), actualPages = number("actualPages");
             return new LabelPaper(number("width"), number("height"), double.IsNaN(pages) ? 0 : (int)pages, double.IsNaN(actualPages) ? 0 : (int)actualPages,
                 number("left"), number("top"), number("right"), number("bottom"));
@@ -211,10 +213,7 @@ namespace RalnoTec {
         }
 
         private static string LabelFitMessage(Dictionary<string, object> fitted) {
-            Func<string, double> number = key => {
-                object value;
-                return fitted.TryGetValue(key, out value) && value != null ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : 0;
-            };
+            Func<string, double> number = key => Number(fitted, key, 0);
             object changed;
             if (!fitted.TryGetValue("changed", out changed) || !Convert.ToBoolean(changed))
                 return "Isi label sudah berada di area cetak printer. Periksa pratinjau lalu Cetak.";
