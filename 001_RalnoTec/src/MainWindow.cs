@@ -130,8 +130,9 @@ namespace RalnoTec {
                     bool selected = false;
                     menu.Items.Add("Tempel", null, delegate { selected = true; paste(); });
                     // The page is always answered: a menu dismissed without choosing "Tempel"
-                    // sends a cancelled result.
-                    menu.Closed += delegate { if (!selected) SendAttachmentPaste(e.Source, id, "Tempel dibatalkan.", true); };
+                    // sends a cancelled result. Choosing it closes the menu before its Click runs.
+                    menu.Closed += delegate(object closer, ToolStripDropDownClosedEventArgs closing) {
+                        if (!selected && closing.CloseReason != ToolStripDropDownCloseReason.ItemClicked) SendAttachmentPaste(e.Source, id, "Tempel dibatalkan.", true); };
                     menu.Show(Cursor.Position);
                 }
             } catch (InvalidOperationException) {
