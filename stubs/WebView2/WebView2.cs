@@ -17,6 +17,8 @@ namespace Microsoft.Web.WebView2.WinForms
         double zoom = 1;
         Color background = Color.White;
         int pendingKey;
+        Keys heldKey;
+        bool repeating;
 
         public WebView2()
         {
@@ -133,11 +135,14 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             base.OnKeyDown(e);
             pendingKey = 0;
+            // X repeats a held key as further KeyDowns without KeyUps between them.
+            repeating = e.KeyCode == heldKey;
+            heldKey = e.KeyCode;
             if (e.Handled || e.SuppressKeyPress) return;
             string key = KeyName(e.KeyCode);
             bool command = (e.Modifiers & (Keys.Control | Keys.Alt)) != 0;
             if (key != null && (key.Length > 1 || command))
-                CoreWebView2?.Input("Input.dispatchKeyEvent", new { type = "rawKeyDown", key, windowsVirtualKeyCode = (int)e.KeyCode, nativeVirtualKeyCode = (int)e.KeyCode, modifiers = Modifiers() });
+                CoreWebView2?.Input("Input.dispatchKeyEvent", new { type = "rawKeyDown", key, windowsVirtualKeyCode = (int)e.KeyCode, nativeVirtualKeyCode = (int)e.KeyCode, modifiers = Modifiers(), autoRepeat = repeating });
             else pendingKey = (int)e.KeyCode;
         }
 
@@ -146,13 +151,14 @@ namespace Microsoft.Web.WebView2.WinForms
             base.OnKeyPress(e);
             if (e.Handled || e.KeyChar < ' ' && e.KeyChar != '\r') return;
             string text = e.KeyChar.ToString();
-            CoreWebView2?.Input("Input.dispatchKeyEvent", new { type = pendingKey != 0 ? "keyDown" : "char", key = e.KeyChar == '\r' ? "Enter" : text, text, unmodifiedText = text, windowsVirtualKeyCode = pendingKey, nativeVirtualKeyCode = pendingKey, modifiers = Modifiers() });
+            CoreWebView2?.Input("Input.dispatchKeyEvent", new { type = pendingKey != 0 ? "keyDown" : "char", key = e.KeyChar == '\r' ? "Enter" : text, text, unmodifiedText = text, windowsVirtualKeyCode = pendingKey, nativeVirtualKeyCode = pendingKey, modifiers = Modifiers(), autoRepeat = repeating });
             pendingKey = 0;
         }
 
         protected override void OnKeyUp(KeyEventArgs e)
         {
             base.OnKeyUp(e);
+            heldKey = Keys.None;
             if (e.Handled) return;
             CoreWebView2?.Input("Input.dispatchKeyEvent", new { type = "keyUp", key = KeyName(e.KeyCode) ?? "", windowsVirtualKeyCode = (int)e.KeyCode, nativeVirtualKeyCode = (int)e.KeyCode, modifiers = Modifiers() });
         }

@@ -2,9 +2,10 @@
  * - winspool.drv OpenPrinter/ClosePrinter/DocumentProperties and gdi32.dll CreateDC/GetDeviceCaps/
  *   DeleteDC, the printer driver: the printers are the CUPS queues, and each queue's PPD gives its
  *   forms, custom-size limits, unprintable margins and resolution;
- * - user32.dll GetAsyncKeyState (no key is down) and the clipboard calls (the clipboard is empty);
- * - kernel32.dll GlobalLock/GlobalUnlock/GlobalSize.
- * Strings arrive as UTF-16 (CharSet.Unicode). Build: gcc -shared -fPIC kcprinter.c -lcups */
+ * - user32.dll GetAsyncKeyState, the keyboard: read from the X server's key state (DISPLAY).
+ * The clipboard calls (user32.dll OpenClipboard/GetClipboardData, kernel32.dll GlobalLock/...) are
+ * not here: under Mono no path reaches them, as its clipboard always claims a file list.
+ * Strings arrive as UTF-16 (CharSet.Unicode). Build: gcc -shared -fPIC kcprinter.c -lcups -lX11 */
 #include <cups/cups.h>
 #include <cups/ppd.h>
 #include <math.h>
@@ -13,6 +14,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
+#include <X11/Xlib.h>
+#include <X11/keysym.h>
 
 #define DEVMODE_SIZE 220 /* public DEVMODEW, no driver-private bytes */
 #define DM_ORIENTATION 1
@@ -168,13 +171,19 @@ int GetDeviceCaps(void *handle, int index) {
 
 int DeleteDC(void *dc) { free(dc); return dc != NULL; }
 
-/* ---- user32.dll: no key is down, the clipboard is empty ---- */
-int16_t GetAsyncKeyState(int key) { return 0; }
-int OpenClipboard(void *owner) { return 1; }
-int CloseClipboard(void) { return 1; }
-void *GetClipboardData(unsigned format) { return NULL; }
+/* ---- user32.dll: the high bit is set while the key is held; Control (17) is either Control key,
+ * 65-90 are the letter keys ---- */
+static int held(Display *x, const char *keys, KeySym sym) {
+    KeyCode code = XKeysymToKeycode(x, sym);
+    return code && (keys[code / 8] >> (code % 8) & 1);
+}
 
-/* ---- kernel32.dll: memory handles are plain pointers; their size is not known (0) ---- */
-void *GlobalLock(void *handle) { return handle; }
-int GlobalUnlock(void *handle) { return 0; }
-size_t GlobalSize(void *handle) { return 0; }
+int16_t GetAsyncKeyState(int key) {
+    static Display *x;
+    char keys[32];
+    if (!x && !(x = XOpenDisplay(NULL))) return 0;
+    XQueryKeymap(x, keys);
+    int down = key == 17 ? held(x, keys, XK_Control_L) || held(x, keys, XK_Control_R)
+             : key >= 65 && key <= 90 ? held(x, keys, XK_a + key - 65) : 0;
+    return down ? (int16_t)0x8000 : 0;
+}

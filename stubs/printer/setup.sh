@@ -5,7 +5,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 need=""
-for p in cups cups-client cups-bsd cups-filters libcups2-dev gcc x11-utils; do
+for p in cups cups-client cups-bsd cups-filters libcups2-dev gcc x11-utils libx11-dev; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need; fi

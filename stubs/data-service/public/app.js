@@ -219,7 +219,7 @@ function attachmentField() {
       h('button', { type: 'button', onclick: () => input.click() }, 'Pilih berkas'), input),
     h('ul', { class: 'attachment-list' }), h('p', { class: 'error attachment-error' }));
   box.addEventListener('keydown', (e) => {
-    if (window.kcDesktopAttachmentPaste && webview && e.ctrlKey && e.key.toLowerCase() === 'v') { e.preventDefault(); requestPaste('shortcut'); }
+    if (window.kcDesktopAttachmentPaste && webview && e.ctrlKey && !e.repeat && e.key.toLowerCase() === 'v') { e.preventDefault(); requestPaste('shortcut'); }
   });
   box.addEventListener('paste', (e) => { if (!window.kcDesktopAttachmentPaste) { e.preventDefault(); addPhotos(e.clipboardData.files); } });
   setTimeout(renderPhotos);
