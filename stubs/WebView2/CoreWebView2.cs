@@ -294,7 +294,8 @@ namespace Microsoft.Web.WebView2.Core
             if (method == "Page.screencastFrame")
             {
                 browser.Fire("Page.screencastFrameAck", new { sessionId = p["sessionId"] }, session);
-                control.ShowFrame(Convert.FromBase64String((string)p["data"]));
+                var metadata = (Dictionary<string, object>)p["metadata"];
+                control.ShowFrame(Convert.FromBase64String((string)p["data"]), new SizeF(Convert.ToSingle(metadata["deviceWidth"]), Convert.ToSingle(metadata["deviceHeight"])));
                 return;
             }
             if (method == "Page.javascriptDialogOpening")

@@ -13,6 +13,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         Bitmap frame;
+        SizeF frameView;
         Task starting;
         double zoom = 1;
         Color background = Color.White;
@@ -54,13 +55,14 @@ namespace Microsoft.Web.WebView2.WinForms
             CoreWebView2 = core;
         }
 
-        internal void ShowFrame(byte[] jpeg)
+        // A frame shows the viewport in CSS pixels (view): the screencast leaves the zoom out.
+        internal void ShowFrame(byte[] jpeg, SizeF view)
         {
             Bitmap next;
             using (var stream = new MemoryStream(jpeg))
             using (var image = Image.FromStream(stream)) next = new Bitmap(image);
             Bitmap old;
-            lock (this) { old = frame; frame = next; }
+            lock (this) { old = frame; frame = next; frameView = view; }
             old?.Dispose();
             try { if (IsHandleCreated && !IsDisposed) BeginInvoke((Action)Invalidate); } catch (Exception error) when (error is InvalidOperationException || error is ObjectDisposedException) { }
         }
@@ -68,7 +70,8 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.Clear(background);
-            lock (this) if (frame != null) e.Graphics.DrawImageUnscaled(frame, 0, 0);
+            // Drawn zoom times larger, as the mouse positions are divided by the zoom.
+            lock (this) if (frame != null) e.Graphics.DrawImage(frame, 0, 0, (float)(frameView.Width * zoom), (float)(frameView.Height * zoom));
         }
 
         protected override void OnResize(EventArgs e)
