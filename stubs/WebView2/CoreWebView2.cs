@@ -122,7 +122,6 @@ namespace Microsoft.Web.WebView2.Core
             browser.Fire("Emulation.setFocusEmulationEnabled", new { enabled = true }, s);
             ApplyScriptSetting();
             ApplyView();
-            browser.Fire("Page.startScreencast", new { format = "jpeg", quality = 85, maxWidth = 4096, maxHeight = 4096 }, s);
             await browser.Call("Runtime.runIfWaitingForDebugger", null, s);
         }
 
@@ -132,7 +131,8 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         // The control's size is the viewport; the zoom factor is the page zoom (CSS pixels per
-        // device pixel), as the browser's own zoom does.
+        // device pixel), as the browser's own zoom does. Headless Chromium's screencast often sends
+        // no frame after a new size, so it is started again: that always sends the page as it is.
         internal void ApplyView()
         {
             if (session == null || closed) return;
@@ -141,6 +141,8 @@ namespace Microsoft.Web.WebView2.Core
             browser.Fire("Emulation.setDeviceMetricsOverride", new { width = (int)Math.Round(Math.Max(1, size.Width) / zoom), height = (int)Math.Round(Math.Max(1, size.Height) / zoom), deviceScaleFactor = zoom, mobile = false }, session);
             Color c = control.DefaultBackgroundColor;
             browser.Fire("Emulation.setDefaultBackgroundColorOverride", new { color = new { r = (int)c.R, g = (int)c.G, b = (int)c.B, a = c.A / 255.0 } }, session);
+            browser.Fire("Page.stopScreencast", null, session);
+            browser.Fire("Page.startScreencast", new { format = "jpeg", quality = 85, maxWidth = 4096, maxHeight = 4096 }, session);
         }
 
         internal void Input(string method, object parameters) { if (session != null && !closed) browser.Fire(method, parameters, session); }
