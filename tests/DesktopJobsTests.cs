@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -209,6 +210,91 @@ public class DesktopJobsTests
                 Assert.True(Directory.GetFiles(spool).Length > printed, "no receipt reached the printer");
             }
             finally { if (!desktop.HasExited) desktop.Kill(); }
+        }
+    }
+
+    // J10: the photo field's Tempel menu answers with what the clipboard gave when Tempel is chosen
+    // and with a cancel when it is dismissed; a held Ctrl+V pastes at once, without the menu.
+    [Fact]
+    public void PasteMenuAndHeldCtrlVAnswerThePhotoField()
+    {
+        string data = NewFolder();
+        File.WriteAllText(Path.Combine(data, "desktop-role.json"), "{\"role\":\"primary\"}");
+        using (Process desktop = Run(Exe, "", new Dictionary<string, string> { { "RALNOTEC_DATA_DIR", data } }))
+        {
+            try
+            {
+                string address = "http://127.0.0.1:" + ServicePort(desktop.Id) + "/", page = null;
+                var watch = Stopwatch.StartNew();
+                while (page == null && watch.Elapsed.TotalSeconds < 60)
+                {
+                    Thread.Sleep(500);
+                    try
+                    {
+                        string port = File.ReadAllLines(Path.Combine(data, "DesktopProfile", "DevToolsActivePort"))[0];
+                        var targets = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(new WebClient().DownloadString("http://127.0.0.1:" + port + "/json/list"));
+                        page = targets.Where(t => Equals(t["url"], address)).Select(t => (string)t["webSocketDebuggerUrl"]).FirstOrDefault();
+                    }
+                    catch (Exception error) when (error is IOException || error is WebException) { }
+                }
+                Assert.NotNull(page);
+                Func<string, string> until = expression =>
+                {
+                    for (var wait = Stopwatch.StartNew(); wait.Elapsed.TotalSeconds < 30; Thread.Sleep(250))
+                    {
+                        string value = Evaluate(page, expression);
+                        if (!string.IsNullOrEmpty(value)) return value;
+                    }
+                    return "";
+                };
+                Assert.Equal("ok", until("(()=>{const f=document.querySelector('form');if(!f||!f.username)return '';f.username.value='pemilik';f.password.value='rahasia-uji';f.requestSubmit();return 'ok'})()"));
+                Assert.Equal("ok", until("(()=>{const b=document.querySelector('[data-view=products]');if(!b)return '';b.click();return 'ok'})()"));
+                Assert.Equal("ok", until("document.querySelector('.attachment-field button')?'ok':''"));
+                // A click in the window gives the view the focus; the menu opens at the pointer.
+                Process.Start("xdotool", "mousemove 960 540 click 1").WaitForExit();
+                string tempel = "(()=>{document.querySelector('.attachment-error').textContent='';document.querySelector('.attachment-field button').click();return 'ok'})()";
+                string answer = "document.querySelector('.attachment-error').textContent";
+                Evaluate(page, tempel);
+                Thread.Sleep(1500);
+                Process.Start("xdotool", "mousemove 1020 550 click 1").WaitForExit();
+                string chosen = until(answer);
+                Assert.NotEqual("", chosen);
+                Assert.NotEqual("Tempel dibatalkan.", chosen);
+
+                Evaluate(page, tempel);
+                Thread.Sleep(1500);
+                Process.Start("xdotool", "key Escape").WaitForExit();
+                Assert.Equal("Tempel dibatalkan.", until(answer));
+
+                Process.Start("xdotool", "mousemove 960 540 click 1").WaitForExit();
+                Evaluate(page, "(()=>{document.querySelector('.attachment-error').textContent='';document.querySelector('.attachment-field').focus()})()");
+                Process.Start("xdotool", "keydown ctrl keydown v").WaitForExit();
+                try { Assert.Equal(chosen, until(answer)); }
+                finally { Process.Start("xdotool", "keyup v keyup ctrl").WaitForExit(); }
+            }
+            finally { if (!desktop.HasExited) desktop.Kill(); }
+        }
+    }
+
+    // One Runtime.evaluate through the page's DevTools socket: the value as a string, "" for none.
+    static string Evaluate(string page, string expression)
+    {
+        using (var socket = new ClientWebSocket())
+        {
+            socket.ConnectAsync(new Uri(page), CancellationToken.None).Wait();
+            string call = new JavaScriptSerializer().Serialize(new { id = 1, method = "Runtime.evaluate", @params = new { expression, returnByValue = true } });
+            socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(call)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            var buffer = new byte[1 << 16];
+            while (true)
+            {
+                var message = new MemoryStream();
+                WebSocketReceiveResult part;
+                do { part = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).Result; message.Write(buffer, 0, part.Count); } while (!part.EndOfMessage);
+                var reply = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(message.ToArray()));
+                object id, result, value;
+                if (!reply.TryGetValue("id", out id) || !Equals(id, 1)) continue;
+                return reply.TryGetValue("result", out result) && ((Dictionary<string, object>)((Dictionary<string, object>)result)["result"]).TryGetValue("value", out value) ? Convert.ToString(value) : "";
+            }
         }
     }
 
