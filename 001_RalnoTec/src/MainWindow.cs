@@ -123,8 +123,8 @@ namespace RalnoTec {
                 else {
                     // Only one attachment menu is open at a time. Closing the previous one fires
                     // its Closed handler, which reports a cancellation for its request if nothing
-                    // was chosen.
-                    if (attachmentMenu != null) attachmentMenu.Close();
+                    // was chosen; it is then disposed, so menus do not pile up.
+                    if (attachmentMenu != null) { attachmentMenu.Close(); attachmentMenu.Dispose(); }
                     ContextMenuStrip menu = new ContextMenuStrip();
                     attachmentMenu = menu;
                     bool selected = false;
