@@ -131,7 +131,13 @@ namespace RalnoTec
             {
                 if (failed)
                 {
-                    try { await RestoreLabelPreviewAsync(web, address, printer, pendingFit + 1, true); }
+                    try
+                    {
+                        // A read that failed before the printer was known restores against the
+                        // page's current printer.
+                        if (printer.Length == 0 && !((Control)web).IsDisposed) printer = new JavaScriptSerializer().Deserialize<string>(await web.CoreWebView2.ExecuteScriptAsync("document.querySelector('[data-label-printer]')?.value||''"));
+                        await RestoreLabelPreviewAsync(web, address, printer, pendingFit + 1, true);
+                    }
                     catch (Exception restore) { Log("Label preview restore: " + restore.Message); }
                 }
                 // Controls are turned back on only if the view still shows the same address, so a

@@ -91,6 +91,9 @@ namespace RalnoTec {
 			// The staleness checks repeat after the catch because a failure in an obsolete request
 			// must not restore the preview or overwrite a newer status.
 			if (!labelFitRequests.TryGetValue(web, out initialRequest) || initialRequest != version || labelPrints.Contains(web)) return;
+			// A read that failed before the printer was known is checked and restored against the
+			// page's current printer.
+			if (printer.Length == 0 && !web.IsDisposed) printer = new JavaScriptSerializer().Deserialize<string>(await web.CoreWebView2.ExecuteScriptAsync("document.querySelector('[data-label-printer]')?.value||''"));
 			if (!await CurrentLabelPrinterAsync(web, address, printer)) return;
 			if (failed) {
 				labelFitReviews.Remove(web);
