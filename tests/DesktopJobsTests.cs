@@ -24,7 +24,7 @@ public class DesktopJobsTests
         get
         {
             var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "001_RalnoTec"))) folder = folder.Parent;
+            while (!Directory.Exists(Path.Combine(folder.FullName, "RalnoTec"))) folder = folder.Parent;
             return folder.FullName;
         }
     }
@@ -43,7 +43,7 @@ public class DesktopJobsTests
         return Process.Start(start);
     }
 
-    static string Exe { get { return Path.Combine(Root, "001_RalnoTec", "bin", "Debug", "RalnoTec.exe"); } }
+    static string Exe { get { return Path.Combine(Root, "RalnoTec", "bin", "Debug", "RalnoTec.exe"); } }
 
     // xdotool finds the shown windows of the test's display by their title: their ids, one a line, or "".
     internal static string Window(string title, int seconds)

@@ -4,7 +4,7 @@ using System.IO;
 using Xunit;
 
 namespace RalnoTec.Tests {
-    // Runs the built Setup.exe (002_part/bin/Debug) under Mono, as a user runs it.
+    // Runs the built Setup.exe (Setup/bin/Debug) under Mono, as a user runs it.
     public class SetupTests : IDisposable {
         readonly string temp = Path.Combine(Path.GetTempPath(), "setup-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -14,7 +14,7 @@ namespace RalnoTec.Tests {
 
         static string SetupExe() {
             for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent) {
-                string exe = Path.Combine(dir.FullName, "002_part", "bin", "Debug", "Setup.exe");
+                string exe = Path.Combine(dir.FullName, "Setup", "bin", "Debug", "Setup.exe");
                 if (File.Exists(exe)) return exe;
             }
             throw new FileNotFoundException("Setup.exe is not built");
