@@ -1,247 +1,235 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using System.Windows.Forms;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using System.Collections.Generic;
 
 namespace RalnoTec
 {
-    internal sealed class InvoicePrinterMedia
+    internal sealed partial class MainWindow : Form
     {
-        internal readonly InvoiceMediaBounds Bounds;
-        internal readonly bool UseDefault;
-
-        [DllImport("winspool.drv", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool OpenPrinter(string name, out IntPtr printer, IntPtr defaults);
-        [DllImport("winspool.drv")]
-        private static extern bool ClosePrinter(IntPtr printer);
-        [DllImport("winspool.drv", CharSet = CharSet.Unicode)]
-        private static extern int DocumentProperties(IntPtr hwnd, IntPtr printer, string name, IntPtr output, IntPtr input, int mode);
-        [DllImport("gdi32.dll", CharSet = CharSet.Unicode)]
-        private static extern IntPtr CreateDC(string driver, string device, string output, IntPtr devmode);
-        [DllImport("gdi32.dll")] private static extern int GetDeviceCaps(IntPtr dc, int index);
-        [DllImport("gdi32.dll")] private static extern bool DeleteDC(IntPtr dc);
-
-        private InvoicePrinterMedia(InvoiceMediaBounds bounds, bool useDefault) { Bounds = bounds; UseDefault = useDefault; }
-
-        internal static InvoicePrinterMedia Choose(InvoicePaper paper, InvoiceMediaBounds requested, InvoiceMediaBounds defaults)
+        [ComImport]
+        [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        [Guid("3A3DCD6C-3EAB-43DC-BCDE-45671CE800C8")]
+        private interface IDataTransferManagerInterop
         {
-            // A size the driver accepted is used as custom media. A roll with automatic height can
-            // still print on the driver's default form. Any other mismatch is an error shown to
-            // the user.
-            if (requested.Matches(paper)) return new InvoicePrinterMedia(requested, false);
-            if (paper.Thermal && paper.AutoHeight) return new InvoicePrinterMedia(defaults, true);
-            throw new InvalidOperationException("Ukuran kertas " + Mm(paper.WidthMm) + " × " + Mm(paper.HeightMm) + " mm tidak didukung driver printer. Pilih ukuran yang tersedia pada Pengaturan printer, atau gunakan tinggi otomatis untuk kertas gulungan.");
+            IntPtr GetForWindow(IntPtr window, ref Guid iid);
+            void ShowShareUIForWindow(IntPtr window);
         }
-        /// <summary>
-        /// The receipt is never wider than the invoice, the driver's form or the physical sheet.
-        /// </summary>
-        internal double ReceiptWidthMm(InvoicePaper paper) { return Math.Min(paper.WidthMm, Math.Min(Bounds.WidthMm, Bounds.PhysicalWidthMm)); }
-        private static string Mm(double value) { return value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture); }
-        internal string PageLayoutScript(InvoicePaper paper, double userMarginMm)
+
+        async Task RunSellingVisualTest()
         {
-            if (double.IsNaN(userMarginMm) || double.IsInfinity(userMarginMm) || userMarginMm < 0 || userMarginMm > 10) throw new InvalidOperationException("Margin faktur tidak valid.");
-            // The right margin covers whatever lies beyond the printable area. For example, width
-            // 80, left offset 4 and printable 72 gives max(user, 4). User margins are limited to
-            // 0–10 mm.
-            double width = ReceiptWidthMm(paper); double left = Math.Max(userMarginMm, Bounds.LeftMm); double right = Math.Max(userMarginMm, Math.Max(0, width - (Bounds.LeftMm + Bounds.PrintableWidthMm)));
-            // Under 5 mm of content width is rejected for thermal paper instead of being laid out.
-            var receiptMinimum = 5.0; if (paper.Thermal && width - left - right < receiptMinimum) throw new InvalidOperationException("Area cetak terlalu sempit untuk margin faktur. Periksa ukuran kertas dan margin pada Pengaturan.");
-            string css = "@page{size:auto!important;margin:" + (paper.Thermal ? "0" : "12mm") + "!important}@media print{" +
-                "html,body{margin:0!important;padding:0!important;min-height:0!important;height:auto!important;display:block!important}" +
-                ".paper.invoice{margin:0!important;" + "position:static!important;transform:none!important;max-width:none!important;";
-            // Vertical padding is at least 3 mm, or the driver's unprintable top and bottom if
-            // larger.
-            if (paper.Thermal) css += "width:" + Mm(width) + "mm!important;padding:" + Mm(Math.Max(3, Bounds.TopMm)) + "mm " + Mm(right) + "mm " + Mm(Math.Max(3, Bounds.BottomMm)) + "mm " + Mm(left) + "mm!important;";
-            css += "}}";
-            // Below 35 mm of content, item tables and sum rows are stacked into blocks so values
-            // wrap instead of overflowing.
-            if (paper.Thermal && width - left - right < 35) {
-                css += "@media print{.items,.items tbody,.items tr,.items td{display:block!important;width:100%!important}.item-value td:last-child{text-align:left!important;white-space:normal!important;overflow-wrap:anywhere}.sum-row{display:block!important}.sum-row>span,.sum-row>strong{display:block!important;white-space:normal!important;overflow-wrap:anywhere}}";
+            await WaitForAsync("document.querySelector('input[name=username]')", "synthetic setup ready");
+            // Synthetic fixtures are prepared through the application's public local API, never user credentials.
+            string prepare = "window.__sellingPrepared=null;(async()=>{const post=async(p,d)=>{const r=await fetch(p,{method:'POST',headers:{'Content-Type':'application/json','X-KC-Request':'1'},body:JSON.stringify(d)});const x=await r.json();if(!r.ok)throw Error(JSON.stringify(x));return x;};await post('/api/setup',{username:'owner-simulation',password:'synthetic-only'});await post('/api/users',{username:'employee-simulation',password:'sim123',permissions:['cashier','customSales']});for(let i=1;i<=15;i++)await post('/api/products',{sku:'SIM'+String(i).padStart(3,'0'),name:i===1?'Baut simulasi':'Produk simulasi '+i,price:35000,costPrice:20000,initialStock:10});window.__sellingPrepared=true;})().catch(e=>window.__sellingPrepared=String(e));";
+            await view.CoreWebView2.ExecuteScriptAsync(prepare);
+            // The prepare script sets the flag to null first and to true or an error string at the
+            // end, so waiting for non-null covers both success and failure.
+            await WaitForAsync("window.__sellingPrepared!==null", "synthetic fixtures");
+            if (await view.CoreWebView2.ExecuteScriptAsync("window.__sellingPrepared===true") != "true")
+            {
+                string error = await view.CoreWebView2.ExecuteScriptAsync("window.__sellingPrepared");
+                throw new Exception(error);
             }
-            // The style element is reused by id, so repeated layout passes replace the CSS instead
-            // of stacking it. The CSS is serialized as a JS string literal.
-            return "(()=>{let s=document.getElementById('kc-native-paper-layout');if(!s){s=document.createElement('style');s.id='kc-native-paper-layout';document.head.append(s);}s.textContent=" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(css) + ";})()";
+            await NavigateAsync(view, new Uri(origin, "selling/").AbsoluteUri);
+            await WaitForAsync("document.querySelector('.login-card')", "Selling login");
+            using (Stream script = Assembly.GetExecutingAssembly().GetManifestResourceStream("RalnoTec.SellingUiTest.js"))
+            using (StreamReader reader = new StreamReader(script))
+            {
+                await view.CoreWebView2.ExecuteScriptAsync(reader.ReadToEnd());
+            }
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            // The page and the host talk through window globals: the page posts a request in
+            // __sellingNative, and the host acts on it and clears it. 1200 polls at 100 ms give
+            // about two minutes before timing out, not counting time spent on requests.
+            for (int i = 0; i < 1200; i++)
+            {
+                string encoded = await view.CoreWebView2.ExecuteScriptAsync("JSON.stringify(window.__sellingNative||null)");
+                // ExecuteScriptAsync returns its result JSON-encoded, so the stringified value
+                // arrives as a JSON string literal and has to be decoded twice.
+                string json = serializer.Deserialize<string>(encoded);
+                if (json != null && json != "null")
+                {
+                    var request = serializer.Deserialize<Dictionary<string, object>>(json);
+                    if (request.ContainsKey("width"))
+                    {
+                        ClientSize = new Size(Convert.ToInt32(request["width"]), Convert.ToInt32(request["height"]));
+                        // The pause lets the WebView relayout at the new size before the page
+                        // continues or a capture is taken.
+                        await Task.Delay(250);
+                    }
+                    if (request.ContainsKey("capture"))
+                    {
+                        // Screenshot names come from the result path without its extension, e.g.
+                        // "C:\out\r.json" with capture "phone" gives "C:\out\r-phone.png".
+                        string capture = Path.ChangeExtension(output, null) + "-" + Convert.ToString(request["capture"]) + ".png";
+                        using (FileStream image = File.Create(capture))
+                        {
+                            await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, image);
+                        }
+                    }
+                    // The request is cleared only after resizing and capturing finish, which tells
+                    // the page it may go on to its next step.
+                    await view.CoreWebView2.ExecuteScriptAsync("window.__sellingNative=null");
+                }
+                string done = await view.CoreWebView2.ExecuteScriptAsync("!!window.__sellingResult");
+                if (done == "true")
+                {
+                    string payload = await view.CoreWebView2.ExecuteScriptAsync("JSON.stringify(window.__sellingResult)");
+                    string details = serializer.Deserialize<string>(payload);
+                    File.WriteAllText(Path.ChangeExtension(output, null) + "-details.json", details);
+                    bool success = await view.CoreWebView2.ExecuteScriptAsync("window.__sellingResult.ok===true") == "true";
+                    if (!success)
+                    {
+                        using (FileStream image = File.Create(Path.ChangeExtension(output, null) + "-failure.png"))
+                            await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, image);
+                    }
+                    steps.Add("Selling phone/tablet native WebView interaction and viewport checks: " + details);
+                    FinishTest(success, success ? null : details);
+                    return;
+                }
+                await Task.Delay(100);
+            }
+            throw new TimeoutException("Selling visual tests timed out.");
         }
+    }
 
-        internal void Apply(CoreWebView2PrintSettings print, InvoicePaper paper, string name)
+    internal static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
         {
-            paper.Apply(print, name);
-            print.MediaSize = UseDefault ? CoreWebView2PrintMediaSize.Default : CoreWebView2PrintMediaSize.Custom;
-            // WebView2 page sizes are in inches. For example, 80 mm / 25.4 ≈ 3.15.
-            print.PageWidth = (UseDefault ? Bounds.WidthMm : paper.WidthMm) / 25.4;
-            print.PageHeight = (UseDefault ? Bounds.HeightMm : paper.HeightMm) / 25.4;
-        }
-        internal string Describe(InvoicePaper paper) { return "Faktur " + Mm(paper.WidthMm) + "x" + Mm(paper.HeightMm) + "mm; driver " + Mm(Bounds.WidthMm) + "x" + Mm(Bounds.HeightMm) + "mm; area " + Mm(Bounds.PrintableWidthMm) + "x" + Mm(Bounds.PrintableHeightMm) + "mm; kiri " + Mm(Bounds.LeftMm) + "mm; " + (UseDefault ? "form bawaan driver" : "ukuran khusus diterima") + "; CSS halaman otomatis."; }
-
-        private static InvoiceMediaBounds ReadBounds(string name, IntPtr devmode)
-        {
-            IntPtr dc = CreateDC("WINSPOOL", name, null, devmode);
-            if (dc == IntPtr.Zero) throw new InvalidOperationException("Area cetak printer belum tersedia. Periksa printer lalu coba lagi.");
-            try {
-                // Indexes 88 and 90 are LOGPIXELSX and LOGPIXELSY. Every device-unit value below
-                // is divided by them, so zero would divide by zero.
-                int hRes = GetDeviceCaps(dc, 88), vRes = GetDeviceCaps(dc, 90);
-                if (hRes <= 0 || vRes <= 0) throw new InvalidOperationException("Resolusi printer belum dapat dibaca.");
-                // Indexes 110 and 111 are PHYSICALWIDTH and PHYSICALHEIGHT in device units. Units
-                // × 25.4 / dpi gives millimetres, so 945 units at 300 dpi ≈ 80 mm.
-                double physicalWidth = GetDeviceCaps(dc, 110) * 25.4 / hRes, physicalHeight = GetDeviceCaps(dc, 111) * 25.4 / vRes;
-                // dmFields sits at offset 72 of DEVMODEW. Bit 8 is DM_PAPERWIDTH and bit 4 is
-                // DM_PAPERLENGTH.
-                int fields = Marshal.ReadInt32(devmode, 72);
-                short height = Marshal.ReadInt16(devmode, 82), width = Marshal.ReadInt16(devmode, 80);
-                // Despite its name, `height` holds dmPaperWidth (offset 82) and `width` holds
-                // dmPaperLength (offset 80). The driver's size is used only when its field bit is
-                // set and the value is positive; otherwise the physical size from the DC is used.
-                double chosenWidth = (fields & 8) != 0 && height > 0 ? height / 10.0 : physicalWidth;
-                double chosenHeight = (fields & 4) != 0 && width > 0 ? width / 10.0 : physicalHeight;
-                var bounds = new InvoiceMediaBounds(chosenWidth, chosenHeight, physicalWidth, physicalHeight,
-                    GetDeviceCaps(dc, 112) * 25.4 / hRes, GetDeviceCaps(dc, 113) * 25.4 / vRes,
-                    GetDeviceCaps(dc, 8) * 25.4 / hRes, GetDeviceCaps(dc, 10) * 25.4 / vRes);
-                return bounds;
-            } finally { DeleteDC(dc); }
-        }
-
-        internal static InvoicePrinterMedia Resolve(string name, InvoicePaper paper)
-        {
-            InvoicePrintQueue.ValidateDirectPrinter(name);
-            IntPtr printer;
-            if (!OpenPrinter(name, out printer, IntPtr.Zero)) throw new InvalidOperationException("Printer belum tersedia. Periksa printer yang dipilih pada Pengaturan.");
-            IntPtr defaults = IntPtr.Zero, custom = IntPtr.Zero, page = IntPtr.Zero;
-            try {
-                // Mode 0 returns the full DEVMODE size including driver-private bytes. All three
-                // buffers share this size so that Marshal.Copy between them stays in bounds.
-                int size = DocumentProperties(IntPtr.Zero, printer, name, IntPtr.Zero, IntPtr.Zero, 0);
-                // 220 is the size of the public DEVMODEW part, because the offsets read below go
-                // up to that.
-                if (size < 220 || size > 1048576) throw new InvalidOperationException("Data ukuran kertas dari driver printer tidak valid.");
-                defaults = Marshal.AllocHGlobal(size); custom = Marshal.AllocHGlobal(size); page = Marshal.AllocHGlobal(size);
-                if (DocumentProperties(IntPtr.Zero, printer, name, defaults, IntPtr.Zero, 2) != 1) throw new InvalidOperationException("Pengaturan printer belum dapat dibaca.");
-                // Offset 68 is dmSize. A driver reporting less than 220 would not have the paper
-                // fields at offsets 72–82.
-                if (Marshal.ReadInt16(defaults, 68) < 220) throw new InvalidOperationException("Driver printer tidak menyediakan pengaturan kertas yang diperlukan.");
-                // Every request starts from the driver defaults saved in `buffer`, so changes from
-                // an earlier attempt do not carry over.
-                var buffer = new byte[size]; Marshal.Copy(defaults, buffer, 0, size); Marshal.Copy(buffer, 0, page, size); Marshal.Copy(buffer, 0, custom, size);
-                // Only orientation (bit 1) is set, to 1 (portrait). This baseline gives the
-                // driver's default form for the fallback bounds.
-                Marshal.WriteInt32(page, 72, Marshal.ReadInt32(page, 72) | 1); Marshal.WriteInt16(page, 76, 1);
-                // Mode 10 is DM_IN_BUFFER | DM_OUT_BUFFER. The driver merges `page` and writes the
-                // result into `custom`, and that result is what ReadBounds measures.
-                if (DocumentProperties(IntPtr.Zero, printer, name, custom, page, 10) != 1) throw new InvalidOperationException("Ukuran kertas printer belum dapat divalidasi.");
-                InvoiceMediaBounds defaultBounds = ReadBounds(name, custom);
-                Marshal.Copy(custom, buffer, 0, size); Marshal.Copy(buffer, 0, page, size);
-                // Set DM_PAPERLENGTH and DM_PAPERWIDTH (4|8) plus orientation, clear DM_FORMNAME
-                // (0x10000) so a form name cannot override the size, and put DMPAPER_USER (256) in
-                // dmPaperSize. This asks the driver for a custom size.
-                Marshal.WriteInt32(page, 72, (Marshal.ReadInt32(page, 72) | 14) & ~0x10000); Marshal.WriteInt16(page, 78, 256);
-                // dmPaperLength is at offset 80 and dmPaperWidth at 82, both in tenths of a
-                // millimetre. For example, 80 mm becomes 800. The checked cast throws
-                // OverflowException above 3276.7 mm instead of wrapping to a negative size.
-                Marshal.WriteInt16(page, 80, checked((short)Math.Round(paper.HeightMm * 10))); Marshal.WriteInt16(page, 82, checked((short)Math.Round(paper.WidthMm * 10)));
-                if (DocumentProperties(IntPtr.Zero, printer, name, custom, page, 10) != 1) throw new InvalidOperationException("Driver printer belum dapat memeriksa ukuran kertas faktur.");
-                InvoiceMediaBounds requested = ReadBounds(name, custom);
-                if (requested.Matches(paper)) return Choose(paper, requested, defaultBounds);
-                // Some drivers ignore dmPaperWidth/Length. When a named form
-                // exactly matches this label, let the driver choose it; CSS
-                // still receives the queue's exact reported media bounds.
-                var settings = new PrinterSettings { PrinterName = name };
-                foreach (PaperSize option in settings.PaperSizes) {
-                    // PaperSize dimensions are in hundredths of an inch, so × 0.254 gives mm. A
-                    // form is tried only if both sides are within 0.5 mm of the invoice and its
-                    // RawKind fits in a short.
-                    if (option.RawKind <= 0 || option.RawKind > short.MaxValue || Math.Abs(option.Width * .254 - paper.WidthMm) > .5 || Math.Abs(option.Height * .254 - paper.HeightMm) > .5) continue;
-                    Marshal.Copy(buffer, 0, page, size);
-                    // Set orientation and paper size (1|2), and clear length, width and form name
-                    // (0x1000C) so only the numbered form decides the size.
-                    Marshal.WriteInt32(page, 72, (Marshal.ReadInt32(page, 72) | 3) & ~0x1000C);
-                    Marshal.WriteInt16(page, 76, 1); Marshal.WriteInt16(page, 78, (short)option.RawKind);
-                    if (DocumentProperties(IntPtr.Zero, printer, name, custom, page, 10) == 1) {
-                        InvoiceMediaBounds named = ReadBounds(name, custom);
-                        if (named.Matches(paper)) return Choose(paper, named, defaultBounds);
+            string testResult = null;
+            try
+            {
+                string dataDirectory = Environment.GetEnvironmentVariable("RALNOTEC_DATA_DIR");
+                bool testMode = false;
+                if (args.Length != 0)
+                {
+                    // Both options need exactly one absolute path; a relative path would resolve
+                    // against whatever the working directory happens to be.
+                    if (args.Length != 2 || !Path.IsPathRooted(args[1])
+                        || (args[0] != "--self-test" && args[0] != "--test-data-dir"))
+                        throw new ArgumentException(
+                            "Pilihan aplikasi: --self-test <berkas JSON absolut> atau --test-data-dir <folder simulasi absolut>.");
+                    testMode = true;
+                    if (args[0] == "--self-test")
+                    {
+                        testResult = Path.GetFullPath(args[1]);
+                        // Each self-test run gets a fresh folder named with a new GUID beside the
+                        // result file, so seeded fixtures never mix with earlier runs or real
+                        // data.
+                        dataDirectory = Path.Combine(Path.GetDirectoryName(testResult),
+                            ".desktop-selftest-" + Guid.NewGuid().ToString("N"));
+                    }
+                    else
+                    {
+                        dataDirectory = Path.GetFullPath(args[1]);
                     }
                 }
-                // If no custom size or named form matched, Choose either falls back to the driver
-                // default for auto-height thermal rolls or throws.
-                return Choose(paper, requested, defaultBounds);
-            } finally { if (defaults != IntPtr.Zero) Marshal.FreeHGlobal(defaults); if (custom != IntPtr.Zero) Marshal.FreeHGlobal(custom); if (page != IntPtr.Zero) Marshal.FreeHGlobal(page); ClosePrinter(printer); }
-        }
-    }
+                if (string.IsNullOrWhiteSpace(dataDirectory))
+                    dataDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+                else if (!Path.IsPathRooted(dataDirectory))
+                    dataDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dataDirectory);
+                // Trailing separators are trimmed so "C:\data\" and "C:\data" hash to the same
+                // identity.
+                dataDirectory = Path.GetFullPath(dataDirectory).TrimEnd(Path.DirectorySeparatorChar);
 
-    internal sealed class PreparedInvoicePrint
-    {
-        internal InvoicePaper Paper; internal InvoicePrinterMedia Media; internal CoreWebView2PrintSettings Settings; internal string PrinterName;
-    }
-
-    internal static class InvoicePrintPreparation
-    {
-        internal static async Task<PreparedInvoicePrint> PrepareAsync(CoreWebView2 web, CoreWebView2Environment environment, bool selfTest, string expectedPrinter, Action<string> log, CancellationToken cancellation)
-        {
-            cancellation.ThrowIfCancellationRequested();
-            string raw = await web.ExecuteScriptAsync("(()=>{const meta=name=>document.querySelector('meta[name='+name+']')?.content,receipt=document.querySelector('.invoice'),format=meta('kc-invoice-format'),width=Number(meta('kc-invoice-width-mm'))||(format==='a4'?210:format==='80mm'?80:58);if(receipt&&format!=='a4'){receipt.style.width=width+'mm';receipt.style.maxWidth='none';}return JSON.stringify({document:meta('kc-invoice-document'),printer:meta('kc-invoice-printer')||'',format,width,margin:Number(meta('kc-invoice-margin-mm'))||0,heightMm:Number(meta('kc-invoice-height-mm')),autoHeight:meta('kc-invoice-auto-height')!=='false',height:receipt?.getBoundingClientRect().height});})()");
-            // ExecuteScriptAsync returns JSON, and the script returns a JSON string, so the
-            // payload is decoded twice.
-            string payloadText = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<string>(raw);
-            var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-            var payload = serializer.Deserialize<Dictionary<string, object>>(payloadText);
-            object format, height, width, heightMm, autoHeight, printer, margin;
-            // Only a page that declares kc-invoice-document "true" and has a format is printed.
-            if (payload == null || !payload.TryGetValue("document", out object documentValue) || Convert.ToString(documentValue) != "true" || !payload.TryGetValue("format", out format)) throw new InvalidOperationException("Pengaturan cetak faktur belum tersedia. Tutup faktur lalu buka kembali.");
-            payload.TryGetValue("height", out height); payload.TryGetValue("width", out width); payload.TryGetValue("heightMm", out heightMm); payload.TryGetValue("autoHeight", out autoHeight); payload.TryGetValue("printer", out printer); payload.TryGetValue("margin", out margin);
-            string name = Convert.ToString(printer) ?? ""; InvoicePrintQueue.ValidateDirectPrinter(name);
-            // The printer named on the page must equal the expected one exactly (ordinal), so a
-            // changed setting stops the print.
-            if (expectedPrinter != null && !string.Equals(name, expectedPrinter, StringComparison.Ordinal)) throw new InvalidOperationException("Printer pilihan berubah. Periksa pengaturan printer lalu coba cetak kembali.");
-            // Missing values default to height 0, width 80 mm, height 150 mm, and automatic height
-            // on.
-            var paper = new InvoicePaper(Convert.ToString(format), height == null ? 0 : Convert.ToDouble(height), width == null ? 80 : Convert.ToDouble(width), heightMm == null ? 150 : Convert.ToDouble(heightMm), autoHeight == null || Convert.ToBoolean(autoHeight));
-            CoreWebView2PrintSettings print = environment.CreatePrintSettings();
-            InvoicePrinterMedia media = null;
-            if (selfTest) {
-                paper.Apply(print, name);
-                await web.ExecuteScriptAsync(paper.PageLayoutScript());
-            } else {
-                // Resolving media and measuring repeat until the rendered height settles. A custom
-                // height changes the layout, which can change the height again.
-                for (int attempt = 0; ; attempt++) {
-                    // Resolve makes blocking winspool and GDI calls, so it runs off the UI thread.
-                    media = await Task.Run(() => InvoicePrinterMedia.Resolve(name, paper), cancellation);
-                    cancellation.ThrowIfCancellationRequested();
-                    await web.ExecuteScriptAsync(media.PageLayoutScript(paper, margin == null ? 0 : Convert.ToDouble(margin)));
-                    // A fixed-height invoice, or one on the driver's default form, needs no
-                    // measuring.
-                    if (!paper.AutoHeight || media.UseDefault) break;
-                    // Emulate print media, then measure the rendered .invoice height.
-                    Exception inspection = null;
-                    double actualHeight = 0;
-                    try {
-                        await web.CallDevToolsProtocolMethodAsync("Emulation.setEmulatedMedia", "{\"media\":\"print\"}");
-                        string rendered = await web.ExecuteScriptAsync("document.querySelector('.invoice').getBoundingClientRect().height");
-                        actualHeight = serializer.Deserialize<double>(rendered);
-                    } catch (Exception error) { inspection = error; }
-                    // Emulation is always reset. If measuring failed too, the first error is kept
-                    // and rethrown with its original stack.
-                    try { await web.CallDevToolsProtocolMethodAsync("Emulation.setEmulatedMedia", "{\"media\":\"\"}"); } catch (Exception error) { if (inspection == null) inspection = error; }
-                    if (inspection != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(inspection).Throw();
-                    var actual = new InvoicePaper(paper.Format, actualHeight, paper.WidthMm, paper.HeightMm, paper.AutoHeight);
-                    // A 0.1 mm difference is treated as stable.
-                    if (Math.Abs(actual.HeightMm - paper.HeightMm) <= .1) break;
-                    // At most three passes (attempt 0–2) are made before giving up.
-                    if (attempt >= 2) throw new InvalidOperationException("Ukuran struk belum stabil untuk driver ini. Pilih ukuran kertas yang didukung printer lalu coba lagi.");
-                    paper = actual;
+                string identity;
+                using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+                {
+                    // The path is upper-cased before hashing so that folders differing only in
+                    // letter case map to one identity, matching how Windows compares paths; the
+                    // hex hash keeps the name free of backslashes and colons.
+                    identity = BitConverter.ToString(sha.ComputeHash(
+                        System.Text.Encoding.UTF8.GetBytes(dataDirectory.ToUpperInvariant()))).Replace("-", "");
                 }
-                media.Apply(print, paper, name);
-                if (log != null) log(media.Describe(paper));
+                bool mutexOwned;
+                // The mutex name is scoped to this data folder, so two instances on different
+                // folders can run side by side while a second launch on the same folder lands in
+                // the branch below.
+                using (Mutex instance = new Mutex(true, "Local\\KC-Kasir-" + identity, out mutexOwned))
+                {
+                    string activationName = "Local\\KC-Kasir-activate-" + identity;
+                    if (!mutexOwned)
+                    {
+                        // A second launch asks the existing instance to become visible, instead
+                        // of silently doing nothing while it is starting.
+                        for (int attempt = 0; attempt < 20; attempt++)
+                        {
+                            try
+                            {
+                                using (EventWaitHandle activation = EventWaitHandle.OpenExisting(activationName))
+                                    activation.Set();
+                                return 0;
+                            }
+                            catch (WaitHandleCannotBeOpenedException)
+                            {
+                                Thread.Sleep(100);
+                            }
+                        }
+                        throw new InvalidOperationException("KC Kasir sedang mulai atau menutup. Tunggu beberapa detik, lalu buka kembali.");
+                    }
+                    try
+                    {
+                        // The event is auto-reset so each Set from another launch wakes exactly
+                        // one wait and is then cleared.
+                        using (EventWaitHandle activation = new EventWaitHandle(false,
+                            EventResetMode.AutoReset, activationName))
+                        {
+                            Application.EnableVisualStyles();
+                            Application.SetCompatibleTextRenderingDefault(false);
+                            using (MainWindow window = new MainWindow(dataDirectory, testResult, testMode, activation))
+                            {
+                                Application.Run(window);
+                                return window.ExitCode;
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        // Only the first launch reaches this point, so the mutex is released only
+                        // by the thread that owns it; the second-launch branch returns or throws
+                        // before this try.
+                        instance.ReleaseMutex();
+                    }
+                }
             }
-            cancellation.ThrowIfCancellationRequested();
-            return new PreparedInvoicePrint { Paper = paper, Media = media, Settings = print, PrinterName = name };
+            catch (Exception ex)
+            {
+                // In self-test mode failures go to the result file instead of a dialog, so an
+                // unattended run never blocks; a failure to write that file is swallowed so the
+                // exit code 1 still comes back.
+                if (testResult != null)
+                {
+                    try { JsonFile.Write(testResult, new { ok = false, error = ex.ToString() }); }
+                    catch { }
+                }
+                else
+                {
+                    MessageBox.Show("KC Kasir belum dapat dibuka.\n\n" + ex.Message, "KC Kasir",
+                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+                return 1;
+            }
         }
     }
 
+    internal static class JsonFile
+    {
+        internal static void Write(string path, object value)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            // UTF-8 is written without a byte-order mark so that tools reading the JSON do not see
+            // a stray leading character.
+            File.WriteAllText(path, new JavaScriptSerializer().Serialize(value), new System.Text.UTF8Encoding(false));
+        }
+    }
 }

@@ -1,8 +1,8 @@
 // KC Kasir desktop self-test (embedded as RalnoTec.RevisionTest.js, run by RunRevisionTestAsync in
-// MainWindow.10.cs on the signed-in store app): real typing into the cashier search, the cashier at
-// wide, medium, mobile and restored window sizes, and the settings' invoice preview frame. The page
-// asks through window.__kcRevision {stage, typing, done, ok, error, steps}; the desktop answers with
-// window.__kcTyped = token and window.__kcContinue = stage.
+// MainWindow.RevisionSelfTestRun.cs on the signed-in store app): real typing into the cashier
+// search, the cashier at wide, medium, mobile and restored window sizes, and the settings' invoice
+// preview frame. The page asks through window.__kcRevision {stage, typing, done, ok, error, steps};
+// the desktop answers with window.__kcTyped = token and window.__kcContinue = stage.
 (() => {
   const R = window.__kcRevision = { stage: null, typing: null, done: false, ok: false, error: null, steps: [] };
   const sleep = (ms) => new Promise((resolve) => setTimeout(resolve, ms));

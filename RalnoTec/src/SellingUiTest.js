@@ -1,5 +1,5 @@
 // KC Kasir desktop self-test (embedded as RalnoTec.SellingUiTest.js, run by RunSellingVisualTest in
-// Program.4.cs on /selling/): signs in as the prepared employee, checks the 15 prepared products,
+// Program.cs on /selling/): signs in as the prepared employee, checks the 15 prepared products,
 // asks the desktop for phone and tablet window sizes and captures (window.__sellingNative, cleared
 // by the desktop when done), checks for horizontal overflow, records a sale and reports in
 // window.__sellingResult.
