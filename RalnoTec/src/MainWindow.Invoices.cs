@@ -68,7 +68,7 @@ sealed partial class MainWindow : Form {
  JavaScriptSerializer serializer=new JavaScriptSerializer();
  await web.CoreWebView2.ExecuteScriptAsync("(()=>{let item=document.querySelector('.label-print-status');if(!item){item=document.createElement('small');item.className='label-print-status';item.setAttribute('role','status');item.setAttribute('aria-live','polite');(document.querySelector('[data-submit-text]')||document.body).append(item);}if(item.textContent!=="+serializer.Serialize(message)+"){item.textContent="+serializer.Serialize(message)+";item.style.color="+(error?"'#b93a4a'":"'#25875f'")+";}})()");
  }
- async Task<CoreWebView2PrintStatus> AssertInvoicePrintCanStartAsync() {
+ async Task<CoreWebView2PrintStatus> SimulateInvoicePrintAsync() {
  // Simulated print: counts submissions and returns the preset result after a short delay.
  invoiceSelfTestSubmissions++;
  await Task.Delay(80);
@@ -95,7 +95,7 @@ sealed partial class MainWindow : Form {
  // Page sizes are in inches, and 25.4 mm equals 1 inch. For example, a width of 3.15 in gives
  // 80.01 mm, which must match WidthMm within 0.001.
  if(print.MediaSize!=CoreWebView2PrintMediaSize.Custom||Math.Abs(print.PageWidth*25.4-paper.WidthMm)>0.001||Math.Abs(print.PageHeight*25.4-paper.HeightMm)>0.001)throw new InvalidOperationException("Native paper settings did not retain the configured dimensions.");
- status=await InvoicePrintQueue.RunAsync(() => AssertInvoicePrintCanStartAsync(),cancellation.Token);
+ status=await InvoicePrintQueue.RunAsync(() => SimulateInvoicePrintAsync(),cancellation.Token);
  await web.CoreWebView2.ExecuteScriptAsync("window.__kcNativePrint=Object.assign("+serializer.Serialize(new{printerName,format=paper.Format,widthMm=paper.WidthMm,heightMm=paper.HeightMm,available=true,nativePaperValidated=preferencesReady,direct=true})+",{calls:(window.__kcNativePrint?.calls||0)+1})");}
  else{status=await InvoicePrintQueue.RunAsync(async()=>{if(shuttingDown||owner.IsDisposed||web.IsDisposed||!string.Equals(invoiceAddress,web.CoreWebView2.Source,StringComparison.Ordinal))throw new InvalidOperationException("Faktur berubah sebelum dicetak. Buka kembali faktur yang ingin dicetak.");submitted=true;return await web.CoreWebView2.PrintAsync(invoicePrint.Settings);},cancellation.Token);
 }

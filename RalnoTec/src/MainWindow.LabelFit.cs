@@ -41,11 +41,11 @@ namespace RalnoTec {
 
 		private async Task FitLabelBeforePrinting(WebView2 web) {
 			if (shuttingDown || web.IsDisposed || !IsLabelAddress(web.CoreWebView2.Source) || labelPrints.Contains(web)) return;
-			int initialRequest, version;
-			labelFitRequests.TryGetValue(web, out initialRequest);
+			int latestRequest, version;
+			labelFitRequests.TryGetValue(web, out latestRequest);
 			// Each fit raises the per-view counter, so only the latest request may write results;
 			// an absent entry starts at 1.
-			version = initialRequest + 1;
+			version = latestRequest + 1;
 			labelFitRequests[web] = version;
 			string address = web.CoreWebView2.Source;
 			string printer = "";
@@ -70,17 +70,17 @@ namespace RalnoTec {
 				// After the off-thread media lookup, a newer fit request, a print in progress, or
 				// a changed page or printer makes this result obsolete, so it is dropped without
 				// touching the preview.
-				if (!labelFitRequests.TryGetValue(web, out initialRequest) || initialRequest != version || labelPrints.Contains(web)) return;
+				if (!labelFitRequests.TryGetValue(web, out latestRequest) || latestRequest != version || labelPrints.Contains(web)) return;
 				if (!await CurrentLabelPrinterAsync(web, address, printer)) return;
 				var fitted = await FitLabelPreviewAsync(web, address, printer, bounds, version, false);
-				if (!labelFitRequests.TryGetValue(web, out initialRequest) || initialRequest != version || labelPrints.Contains(web)) return;
+				if (!labelFitRequests.TryGetValue(web, out latestRequest) || latestRequest != version || labelPrints.Contains(web)) return;
 				if (!await CurrentLabelPrinterAsync(web, address, printer)) return;
 				var fittedDocument = await LabelPaperStateAsync(web, true);
 				LabelPaper fittedPaper = LabelPaperFrom(fittedDocument);
 				// The fitted page is read back and checked against the measured bounds, so a fit
 				// that still overflows the printable area fails here.
 				fittedPaper.ValidateMedia(bounds);
-				if (!labelFitRequests.TryGetValue(web, out initialRequest) || initialRequest != version || labelPrints.Contains(web)) return;
+				if (!labelFitRequests.TryGetValue(web, out latestRequest) || latestRequest != version || labelPrints.Contains(web)) return;
 				if (!await CurrentLabelPrinterAsync(web, address, printer)) return;
 				labelFitReviews[web] = LabelFitReview(address, printer, fitted);
 				status = Convert.ToBoolean(fitted["changed"]) ? LabelFitMessage(fitted) : "Ukuran " + LabelPaper.Mm(paper.WidthMm) + " × " + LabelPaper.Mm(paper.HeightMm) + " mm sesuai printer. Periksa pratinjau lalu Cetak.";
@@ -90,7 +90,7 @@ namespace RalnoTec {
 			}
 			// The staleness checks repeat after the catch because a failure in an obsolete request
 			// must not restore the preview or overwrite a newer status.
-			if (!labelFitRequests.TryGetValue(web, out initialRequest) || initialRequest != version || labelPrints.Contains(web)) return;
+			if (!labelFitRequests.TryGetValue(web, out latestRequest) || latestRequest != version || labelPrints.Contains(web)) return;
 			// A read that failed before the printer was known is checked and restored against the
 			// page's current printer.
 			if (printer.Length == 0 && !web.IsDisposed) printer = new JavaScriptSerializer().Deserialize<string>(await web.CoreWebView2.ExecuteScriptAsync("document.querySelector('[data-label-printer]')?.value||''"));

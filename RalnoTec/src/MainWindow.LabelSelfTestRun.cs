@@ -45,9 +45,9 @@ namespace RalnoTec
 				"native label print without headers");
 			// Reading preferences is skipped when the count is wrong or the popup was disposed,
 			// leaving null so the check below fails instead of touching a closed view.
-			string providedPreferences = labelSelfTestSubmissions != 1 || labelPopup.IsDisposed ? null : await labelView.CoreWebView2.ExecuteScriptAsync(
+			string geometryMatches = labelSelfTestSubmissions != 1 || labelPopup.IsDisposed ? null : await labelView.CoreWebView2.ExecuteScriptAsync(
 				"__kcNativeLabelPrint.widthMm===110&&__kcNativeLabelPrint.heightMm===18&&__kcNativeLabelPrint.pages===3&&!__kcNativeLabelPrint.headers&&__kcNativeLabelPrint.scale===1&&__kcNativeLabelPrint.margins===0");
-			if (providedPreferences != "true") throw new InvalidOperationException("Label print geometry or duplicate-click protection failed.");
+			if (geometryMatches != "true") throw new InvalidOperationException("Label print geometry or duplicate-click protection failed.");
 			steps.Add("Native label preview chooses its own printer, opens advanced preferences, and sends 9 labels as 3 pages of 110x18 mm with no headers, zero margins and one submission for rapid repeated clicks");
 			// From here the native print reports this status, so the page must show the unsent
 			// message and keep the preview open.

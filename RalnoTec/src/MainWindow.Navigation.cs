@@ -14,42 +14,42 @@ namespace RalnoTec
 {
     internal sealed partial class MainWindow : Form
     {
-        private sealed partial class bo
+        private sealed partial class WebViewHandlers
         {
-            public void uu(object sender, CoreWebView2FrameCreatedEventArgs created)
+            public void OnFrameCreated(object sender, CoreWebView2FrameCreatedEventArgs created)
             {
-                PreviewFrameWatcher e = new PreviewFrameWatcher();
-                e.parent = this;
-                e.frame = created.Frame;
+                PreviewFrameWatcher watcher = new PreviewFrameWatcher();
+                watcher.parent = this;
+                watcher.frame = created.Frame;
                 // Zero means no preview navigation has been seen yet, so completion events are
                 // ignored until one is recorded.
-                e.previewNavigation = 0UL;
-                e.frame.NavigationStarting += e.OnNavigationStarting;
-                e.frame.NavigationCompleted += e.OnNavigationCompleted;
+                watcher.previewNavigation = 0UL;
+                watcher.frame.NavigationStarting += watcher.OnNavigationStarting;
+                watcher.frame.NavigationCompleted += watcher.OnNavigationCompleted;
             }
-            public void uv(object sender, CoreWebView2DownloadStartingEventArgs e)
+            public void OnDownloadStarting(object sender, CoreWebView2DownloadStartingEventArgs e)
             {
-                up.SaveDownload(owner, e);
+                window.SaveDownload(owner, e);
             }
-            public void uw(object param0, object param1)
+            public void OnWindowCloseRequested(object sender, object e)
             {
                 if (!owner.IsDisposed)
                     owner.Close();
             }
-            internal sealed class bp
+            internal sealed class PendingShortcut
             {
-                public bo ux;
+                public WebViewHandlers handlers;
                 public Keys key;
 
-                public void uy()
+                public void Run()
                 {
-                    ux.up.RunShortcut(key, ux.web, ux.owner);
+                    handlers.window.RunShortcut(key, handlers.web, handlers.owner);
                 }
             }
 
             internal sealed class PreviewFrameWatcher
             {
-                public bo parent;
+                public WebViewHandlers parent;
                 public CoreWebView2Frame frame;
                 public ulong previewNavigation;
 
@@ -57,7 +57,7 @@ namespace RalnoTec
                 {
                     // The navigation id is recorded only for the frame named kc-invoice-preview,
                     // and only when the URI passes the preview source check.
-                    if (frame.Name == "kc-invoice-preview" && parent.up.IsSettingsPreviewSource(parent.core, false, navigation.Uri))
+                    if (frame.Name == "kc-invoice-preview" && parent.window.IsSettingsPreviewSource(parent.core, false, navigation.Uri))
                         previewNavigation = navigation.NavigationId;
                 }
                 public async void OnNavigationCompleted(object source, CoreWebView2NavigationCompletedEventArgs navigation)
@@ -65,7 +65,7 @@ namespace RalnoTec
                     // The result is reported to the page only when the completed navigation is the
                     // one recorded for the preview, and the view is still alive.
                     if (!parent.web.IsDisposed && previewNavigation != 0UL && navigation.NavigationId == previewNavigation &&
-                        parent.up.IsSettingsPreviewSource(parent.core, false, "about:srcdoc"))
+                        parent.window.IsSettingsPreviewSource(parent.core, false, "about:srcdoc"))
                         await parent.core.ExecuteScriptAsync("window.__kcNativeInvoicePreviewLoaded=" + (navigation.IsSuccess ? "true" : "false"));
                 }
             }

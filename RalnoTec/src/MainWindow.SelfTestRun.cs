@@ -30,9 +30,9 @@ namespace RalnoTec
             // before the async chain ends.
             await view.CoreWebView2.ExecuteScriptAsync("window.__kcTest=null;(async()=>{const req=async(url,data,method='POST')=>{const r=await fetch(url,{method,headers:{'Content-Type':'application/json','X-KC-Request':'1'},body:JSON.stringify(data)});const j=await r.json();if(!r.ok)throw new Error(JSON.stringify(j));return j;};await req('/api/setup',{username:'simulasi-desktop',password:'SimulasiDesktopOnly!2026'});await req('/api/settings',{invoicePrinterName:'KC QA Printer',receiptFormat:'58mm',directPrintReceipt:true,autoPrintReceipt:false},'PATCH');const p=await req('/api/products',{sku:'000123',barcode:'8991234500011',name:'Produk simulasi desktop',price:35000,costPrice:20000,initialStock:10,minStock:2});const l=await (await fetch('/api/lookup?code=8991234500011')).json();if(l.sku!=='000123')throw new Error('lookup');window.__kcTest={ok:true,product:p};})().catch(e=>window.__kcTest={ok:false,error:String(e)})");
             await WaitForAsync("window.__kcTest!==null", "authenticated API");
-            var testError = await view.CoreWebView2.ExecuteScriptAsync("window.__kcTest.ok");
+            var testOk = await view.CoreWebView2.ExecuteScriptAsync("window.__kcTest.ok");
             // ExecuteScriptAsync returns JSON, so success is the literal text true.
-            if (testError != "true") throw new InvalidOperationException(await view.CoreWebView2.ExecuteScriptAsync("window.__kcTest.error"));
+            if (testOk != "true") throw new InvalidOperationException(await view.CoreWebView2.ExecuteScriptAsync("window.__kcTest.error"));
             steps.Add("Session cookies, product creation and barcode lookup work with isolated synthetic database");
             await NavigateAsync(view, origin.AbsoluteUri);
             await WaitForAsync("document.body.innerText.includes('Produk simulasi desktop')", "cashier catalog");

@@ -102,13 +102,13 @@ namespace RalnoTec {
             }
         }
 
-        private sealed partial class bo {
-        public Microsoft.Web.WebView2.Core.CoreWebView2 core;
-        public RalnoTec.MainWindow up;
-        public Microsoft.Web.WebView2.WinForms.WebView2 web;
-        public System.Windows.Forms.Form owner;
+        private sealed partial class WebViewHandlers {
+        public CoreWebView2 core;
+        public MainWindow window;
+        public WebView2 web;
+        public Form owner;
         public bool popup;
-        public void uq(object sender, KeyEventArgs e) {
+        public void OnKeyDown(object sender, KeyEventArgs e) {
                 Keys key = e.KeyData;
                 if (!IsAppShortcut(key)) {
                     return;
@@ -117,35 +117,35 @@ namespace RalnoTec {
                 // BeginInvoke on the window's UI thread.
                 e.Handled = true;
                 e.SuppressKeyPress = true;
-                up.BeginInvoke((Action)delegate {
-                    up.RunShortcut(key, web, owner);
+                window.BeginInvoke((Action)delegate {
+                    window.RunShortcut(key, web, owner);
                 });
             }
-            public void ur(object sender, CoreWebView2NavigationStartingEventArgs e) {
+            public void OnNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e) {
                 // Popups may also open about:blank. Any other non-local navigation is cancelled. A
                 // user-initiated one from a local page is handed to OpenRelease and is counted as
                 // blocked only if OpenRelease returns false.
-                if (!up.IsLocal(e.Uri) && !up.IsLocalBlob(e.Uri)
-                    && (!popup || !up.IsBlank(e.Uri))
+                if (!window.IsLocal(e.Uri) && !window.IsLocalBlob(e.Uri)
+                    && (!popup || !window.IsBlank(e.Uri))
                 ) {
                     e.Cancel = true;
-                    if (e.IsUserInitiated && up.IsLocal(core.Source)
-                        && up.OpenRelease(e.Uri)
+                    if (e.IsUserInitiated && window.IsLocal(core.Source)
+                        && window.OpenRelease(e.Uri)
                     ) {
                         return;
                     }
-                    up.blockedNavigations++;
+                    window.blockedNavigations++;
                 }
             }
-            public void us(object sender, CoreWebView2NavigationStartingEventArgs e) {
-                if (!up.IsLocal(e.Uri) && !up.IsLocalBlob(e.Uri)
-                    && !up.IsBlank(e.Uri)
-                    && !up.IsSettingsPreviewSource(core, popup, e.Uri)) {
+            public void OnFrameNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e) {
+                if (!window.IsLocal(e.Uri) && !window.IsLocalBlob(e.Uri)
+                    && !window.IsBlank(e.Uri)
+                    && !window.IsSettingsPreviewSource(core, popup, e.Uri)) {
                     e.Cancel = true;
                 }
             }
-            public void ut(object sender, CoreWebView2WebResourceRequestedEventArgs e) {
-                if (up.Secondary && up.IsLocal(e.Request.Uri)) {
+            public void OnWebResourceRequested(object sender, CoreWebView2WebResourceRequestedEventArgs e) {
+                if (window.Secondary && window.IsLocal(e.Request.Uri)) {
                     Uri resource = new Uri(e.Request.Uri);
                     if (!resource.AbsolutePath.StartsWith(
                         "/desktop-client/",
@@ -155,10 +155,10 @@ namespace RalnoTec {
                         // to the same path under that prefix with a 307, so the method and body
                         // are kept. The redirect is not cached, which keeps it from surviving a
                         // change of store.
-                        string location = up.origin.GetLeftPart(
+                        string location = window.origin.GetLeftPart(
                             UriPartial.Authority
                         ) + "/desktop-client" + resource.PathAndQuery;
-                        e.Response = up.environment.CreateWebResourceResponse(
+                        e.Response = window.environment.CreateWebResourceResponse(
                             new MemoryStream(new byte[0]),
                             307,
                             "Temporary Redirect",
@@ -171,8 +171,8 @@ namespace RalnoTec {
                 // The recovery token is attached only for the main PC's top-level page at the root
                 // path, and only for the session and recovery endpoints, so pages on other paths
                 // and popups never get it.
-                if (!up.Secondary && !popup && up.IsLocal(core.Source)
-                    && up.IsLocal(e.Request.Uri)) {
+                if (!window.Secondary && !popup && window.IsLocal(core.Source)
+                    && window.IsLocal(e.Request.Uri)) {
                     string sourcePath = new Uri(core.Source).AbsolutePath;
                     if (sourcePath == "/") {
                         string path = new Uri(e.Request.Uri).AbsolutePath;
@@ -182,25 +182,25 @@ namespace RalnoTec {
                         ) {
                             e.Request.Headers.SetHeader(
                                 "X-KC-Desktop-Recovery",
-                                up.recoveryToken
+                                window.recoveryToken
                             );
                         }
                     }
                 }
                 // Local, local blob, about:blank, settings-preview documents and inline data
                 // images are allowed. Everything else receives an empty 403 and is counted.
-                if (up.IsLocal(e.Request.Uri)
-                    || up.IsLocalBlob(e.Request.Uri) || up.IsBlank(e.Request.Uri)
+                if (window.IsLocal(e.Request.Uri)
+                    || window.IsLocalBlob(e.Request.Uri) || window.IsBlank(e.Request.Uri)
                     || (e.ResourceContext == CoreWebView2WebResourceContext.Document
-                        && up.IsSettingsPreviewSource(core, popup, e.Request.Uri))
+                        && window.IsSettingsPreviewSource(core, popup, e.Request.Uri))
                     || (e.Request.Uri.StartsWith(
                         "data:",
                         StringComparison.Ordinal
                     ) && e.ResourceContext == CoreWebView2WebResourceContext.Image)) {
                     return;
                 }
-                up.blockedRequests++;
-                e.Response = up.environment.CreateWebResourceResponse(
+                window.blockedRequests++;
+                e.Response = window.environment.CreateWebResourceResponse(
                     new MemoryStream(new byte[0]),
                     403,
                     "External resource blocked",

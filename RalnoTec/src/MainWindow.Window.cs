@@ -80,15 +80,15 @@ namespace RalnoTec {
         }
 
         private void Configure(WebView2 web, Form owner, bool popup) {
-            bo handlers = new bo { core = web.CoreWebView2, up = this, web = web, owner = owner, popup = popup };
-            web.KeyDown += handlers.uq;
-            handlers.core.NavigationStarting += handlers.ur;
-            handlers.core.FrameNavigationStarting += handlers.us;
+            WebViewHandlers handlers = new WebViewHandlers { core = web.CoreWebView2, window = this, web = web, owner = owner, popup = popup };
+            web.KeyDown += handlers.OnKeyDown;
+            handlers.core.NavigationStarting += handlers.OnNavigationStarting;
+            handlers.core.FrameNavigationStarting += handlers.OnFrameNavigationStarting;
             handlers.core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-            handlers.core.WebResourceRequested += handlers.ut;
-            handlers.core.FrameCreated += handlers.uu;
-            handlers.core.DownloadStarting += handlers.uv;
-            handlers.core.WindowCloseRequested += handlers.uw;
+            handlers.core.WebResourceRequested += handlers.OnWebResourceRequested;
+            handlers.core.FrameCreated += handlers.OnFrameCreated;
+            handlers.core.DownloadStarting += handlers.OnDownloadStarting;
+            handlers.core.WindowCloseRequested += handlers.OnWindowCloseRequested;
             handlers.core.NewWindowRequested += (sender, e) => OpenPopup(sender, e, web, owner);
         }
 

@@ -12,9 +12,6 @@ using System.Threading;
 using System.Web;
 using System.Windows.Forms;
 using System.Threading.Tasks;
-using DataTransferFunctions = Windows.ApplicationModel.DataTransfer;
-using StorageReferenceFunctions = Windows.Storage;
-using FileExtensions = System.IO.Path;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using System.Linq;
@@ -32,8 +29,8 @@ namespace RalnoTec {
         private readonly Dictionary<WebView2, DateTime> recentInvoicePrints;
         private CoreWebView2PrintStatus invoiceSelfTestResult;
         private int invoiceSelfTestSubmissions;
-        private DataTransferFunctions::DataTransferManager shareManager;
-        private StorageReferenceFunctions::StorageFile sharedInvoice;
+        private Windows.ApplicationModel.DataTransfer.DataTransferManager shareManager;
+        private Windows.Storage.StorageFile sharedInvoice;
         private bool preparingInvoiceShare;
         private readonly HashSet<WebView2> labelPrints;
         private readonly Dictionary<WebView2, DateTime> recentLabelPrints;
@@ -270,11 +267,11 @@ namespace RalnoTec {
         private string ShareCache {
             get { return Path.Combine(output == null ? Path.GetTempPath() : dataDir, "KC-Kasir-Faktur"); }
         }
-        private static Task<StorageReferenceFunctions::StorageFile> GetSharedStorageFile(string path) {
-            TaskCompletionSource<StorageReferenceFunctions::StorageFile> completed = new TaskCompletionSource<StorageReferenceFunctions::StorageFile>(
+        private static Task<Windows.Storage.StorageFile> GetSharedStorageFile(string path) {
+            TaskCompletionSource<Windows.Storage.StorageFile> completed = new TaskCompletionSource<Windows.Storage.StorageFile>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
-            var operation = StorageReferenceFunctions::StorageFile.GetFileFromPathAsync(path);
-            operation.Completed = delegate(Windows.Foundation.IAsyncOperation<StorageReferenceFunctions::StorageFile> item, Windows.Foundation.AsyncStatus state) {
+            var operation = Windows.Storage.StorageFile.GetFileFromPathAsync(path);
+            operation.Completed = delegate(Windows.Foundation.IAsyncOperation<Windows.Storage.StorageFile> item, Windows.Foundation.AsyncStatus state) {
                 try { completed.TrySetResult(item.GetResults()); }
                 catch (Exception ex) { completed.TrySetException(ex); }
             };
@@ -285,7 +282,7 @@ namespace RalnoTec {
             // written inside the new subfolder.
             if (string.IsNullOrEmpty(name) || name.Length > 128 || Path.GetFileName(name) != name ||
                 name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new InvalidDataException();
-            string extension = FileExtensions.GetExtension(name).ToLowerInvariant();
+            string extension = Path.GetExtension(name).ToLowerInvariant();
             byte[] content = Convert.FromBase64String(encoded);
             byte[] signature = extension == ".pdf" ? new byte[] { 0x25, 0x50, 0x44, 0x46, 0x2D } :
                                extension == ".jpg" ? new byte[] { 0xFF, 0xD8, 0xFF } :
@@ -320,17 +317,17 @@ namespace RalnoTec {
             using (FileStream stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) stream.Write(content, 0, content.Length);
             return path;
         }
-        private void OpenInvoiceShareSheet(StorageReferenceFunctions.StorageFile invoice) {
-            MainWindow.IDataTransferManagerInterop interop = (MainWindow.IDataTransferManagerInterop)System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeMarshal.GetActivationFactory(typeof(DataTransferFunctions.DataTransferManager));
+        private void OpenInvoiceShareSheet(Windows.Storage.StorageFile invoice) {
+            IDataTransferManagerInterop interop = (IDataTransferManagerInterop)System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeMarshal.GetActivationFactory(typeof(Windows.ApplicationModel.DataTransfer.DataTransferManager));
             // The share manager is bound to this window once. The handler reads sharedInvoice at
             // request time, so later calls only swap the file.
             if (shareManager == null) {
                 Guid managerId = new Guid("a5caee9b-8708-49d1-8d36-67d25a8da00c");
                 IntPtr result = interop.GetForWindow(Handle, ref managerId);
-                try { shareManager = (DataTransferFunctions.DataTransferManager)Marshal.GetObjectForIUnknown(result); }
+                try { shareManager = (Windows.ApplicationModel.DataTransfer.DataTransferManager)Marshal.GetObjectForIUnknown(result); }
                 finally { Marshal.Release(result); }
                 shareManager.DataRequested += (sender, args) => {
-                    StorageReferenceFunctions::StorageFile selected = sharedInvoice;
+                    Windows.Storage.StorageFile selected = sharedInvoice;
                     if (selected == null) { args.Request.FailWithDisplayText("Buka kembali faktur yang ingin dibagikan."); return; }
                     AttachInvoice(args.Request.Data, selected);
                 };
@@ -339,13 +336,13 @@ namespace RalnoTec {
             // When output is set, the share sheet is not shown. The package is built and checked
             // for storage items, which works as a self-test of attaching the file.
             if (output == null) { interop.ShowShareUIForWindow(Handle); return; }
-            DataTransferFunctions::DataPackage package = new DataTransferFunctions::DataPackage();
+            var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
             AttachInvoice(package, invoice);
-            if (!package.GetView().Contains(DataTransferFunctions.StandardDataFormats.StorageItems)) throw new InvalidDataException();
+            if (!package.GetView().Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems)) throw new InvalidDataException();
         }
-        private static void AttachInvoice(DataTransferFunctions::DataPackage package, StorageReferenceFunctions::StorageFile invoice) {
+        private static void AttachInvoice(Windows.ApplicationModel.DataTransfer.DataPackage package, Windows.Storage.StorageFile invoice) {
             package.Properties.Title = invoice.DisplayName;
-            package.SetStorageItems(new StorageReferenceFunctions.IStorageItem[] { invoice }, true);
+            package.SetStorageItems(new Windows.Storage.IStorageItem[] { invoice }, true);
         }
         private InvoiceMediaBounds LabelTestMedia(LabelPaper paper) {
             // When no self-test media is set, the printable area is the whole paper with zero
