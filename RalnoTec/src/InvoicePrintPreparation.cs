@@ -101,10 +101,9 @@ namespace RalnoTec
                 // set and the value is positive; otherwise the physical size from the DC is used.
                 double chosenWidth = (fields & 8) != 0 && height > 0 ? height / 10.0 : physicalWidth;
                 double chosenHeight = (fields & 4) != 0 && width > 0 ? width / 10.0 : physicalHeight;
-                var bounds = new InvoiceMediaBounds(chosenWidth, chosenHeight, physicalWidth, physicalHeight,
+                return new InvoiceMediaBounds(chosenWidth, chosenHeight, physicalWidth, physicalHeight,
                     GetDeviceCaps(dc, 112) * 25.4 / hRes, GetDeviceCaps(dc, 113) * 25.4 / vRes,
                     GetDeviceCaps(dc, 8) * 25.4 / hRes, GetDeviceCaps(dc, 10) * 25.4 / vRes);
-                return bounds;
             } finally { DeleteDC(dc); }
         }
 

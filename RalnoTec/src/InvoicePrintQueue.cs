@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace RalnoTec {
     // Serializes every direct printer transaction.
@@ -22,7 +23,7 @@ namespace RalnoTec {
             if (normalized.Contains("pdf") || normalized.Contains("xps") || normalized.Contains("onenote")) throw new InvalidOperationException("Pilih printer fisik untuk cetak langsung, bukan printer berkas.");
         }
 
-        internal static async System.Threading.Tasks.Task<T> RunAsync<T>(Func<System.Threading.Tasks.Task<T>> submit, CancellationToken cancellation) {
+        internal static async Task<T> RunAsync<T>(Func<Task<T>> submit, CancellationToken cancellation) {
             // Cancellation while waiting throws before the slot is taken, so the finally below
             // never releases a slot this call did not acquire.
             await Lane.WaitAsync(cancellation);

@@ -143,11 +143,11 @@ namespace RalnoTec {
                 byte[] baseline = new byte[size]; Marshal.Copy(request, baseline, 0, size); Marshal.Copy(baseline, 0, current, size);
                 // Orientation, paper size, length and width request the exact label size; the form name is cleared.
                 Marshal.WriteInt32(current, 72, (Marshal.ReadInt32(current, 72) | 0x1 | 0x2 | 0x4 | 0x8) & ~0x10000);
-                Marshal.WriteInt16(current, 76, (short)1);
+                Marshal.WriteInt16(current, 76, 1);
                 // Paper size 0x100 is the user-defined size, so the length and width fields decide
                 // the sheet. Sizes above 3276.7 mm overflow the checked cast, but the constructor
                 // limits prevent that.
-                Marshal.WriteInt16(current, 78, (short)0x100);
+                Marshal.WriteInt16(current, 78, 0x100);
                 Marshal.WriteInt16(current, 80, checked((short)Math.Round(paper.HeightMm * 10)));
                 Marshal.WriteInt16(current, 82, checked((short)Math.Round(paper.WidthMm * 10)));
                 // Mode 10 sends the request and reads back what the driver actually accepted into
@@ -164,7 +164,7 @@ namespace RalnoTec {
                         // Form name, length and width are cleared so only the form's paper-size
                         // index selects the sheet.
                         Marshal.WriteInt32(current, 72, (Marshal.ReadInt32(current, 72) | 0x1 | 0x2) & ~0x1000C);
-                        Marshal.WriteInt16(current, 76, (short)1);
+                        Marshal.WriteInt16(current, 76, 1);
                         Marshal.WriteInt16(current, 78, (short)form.RawKind);
                         // A form the driver refuses is skipped, and the search continues with the
                         // next one.

@@ -88,7 +88,7 @@ sealed partial class MainWindow : Form {
  string invoiceAddress=web.CoreWebView2.Source;bool submitted=false;
  try{var serializer=new JavaScriptSerializer();
  var prepared=await InvoicePrintPreparation.PrepareAsync(web.CoreWebView2,environment,output!=null,null,Log,cancellation.Token);
- PreparedInvoicePrint invoicePrint=prepared;InvoicePaper paper=invoicePrint.Paper;string printerName=invoicePrint.PrinterName;bool preferencesReady=true;
+ InvoicePaper paper=prepared.Paper;string printerName=prepared.PrinterName;
  CoreWebView2PrintStatus status;
  if(output!=null){var print=environment.CreatePrintSettings();
  paper.Apply(print,printerName);
@@ -96,8 +96,8 @@ sealed partial class MainWindow : Form {
  // 80.01 mm, which must match WidthMm within 0.001.
  if(print.MediaSize!=CoreWebView2PrintMediaSize.Custom||Math.Abs(print.PageWidth*25.4-paper.WidthMm)>0.001||Math.Abs(print.PageHeight*25.4-paper.HeightMm)>0.001)throw new InvalidOperationException("Native paper settings did not retain the configured dimensions.");
  status=await InvoicePrintQueue.RunAsync(() => SimulateInvoicePrintAsync(),cancellation.Token);
- await web.CoreWebView2.ExecuteScriptAsync("window.__kcNativePrint=Object.assign("+serializer.Serialize(new{printerName,format=paper.Format,widthMm=paper.WidthMm,heightMm=paper.HeightMm,available=true,nativePaperValidated=preferencesReady,direct=true})+",{calls:(window.__kcNativePrint?.calls||0)+1})");}
- else{status=await InvoicePrintQueue.RunAsync(async()=>{if(shuttingDown||owner.IsDisposed||web.IsDisposed||!string.Equals(invoiceAddress,web.CoreWebView2.Source,StringComparison.Ordinal))throw new InvalidOperationException("Faktur berubah sebelum dicetak. Buka kembali faktur yang ingin dicetak.");submitted=true;return await web.CoreWebView2.PrintAsync(invoicePrint.Settings);},cancellation.Token);
+ await web.CoreWebView2.ExecuteScriptAsync("window.__kcNativePrint=Object.assign("+serializer.Serialize(new{printerName,format=paper.Format,widthMm=paper.WidthMm,heightMm=paper.HeightMm,available=true,nativePaperValidated=true,direct=true})+",{calls:(window.__kcNativePrint?.calls||0)+1})");}
+ else{status=await InvoicePrintQueue.RunAsync(async()=>{if(shuttingDown||owner.IsDisposed||web.IsDisposed||!string.Equals(invoiceAddress,web.CoreWebView2.Source,StringComparison.Ordinal))throw new InvalidOperationException("Faktur berubah sebelum dicetak. Buka kembali faktur yang ingin dicetak.");submitted=true;return await web.CoreWebView2.PrintAsync(prepared.Settings);},cancellation.Token);
 }
  // PrinterUnavailable means nothing reached the printer, so the message says the invoice was not
  // sent.

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
-#pragma warning restore CA1416
 
 namespace RalnoTec;
 

@@ -135,14 +135,14 @@ namespace RalnoTec
                     {
                         // A read that failed before the printer was known restores against the
                         // page's current printer.
-                        if (printer.Length == 0 && !((Control)web).IsDisposed) printer = new JavaScriptSerializer().Deserialize<string>(await web.CoreWebView2.ExecuteScriptAsync("document.querySelector('[data-label-printer]')?.value||''"));
+                        if (printer.Length == 0 && !web.IsDisposed) printer = new JavaScriptSerializer().Deserialize<string>(await web.CoreWebView2.ExecuteScriptAsync("document.querySelector('[data-label-printer]')?.value||''"));
                         await RestoreLabelPreviewAsync(web, address, printer, pendingFit + 1, true);
                     }
                     catch (Exception restore) { Log("Label preview restore: " + restore.Message); }
                 }
                 // Controls are turned back on only if the view still shows the same address, so a
                 // page the user has moved to is left alone.
-                if (!((Control)web).IsDisposed && (string.Equals(address, web.CoreWebView2.Source, StringComparison.Ordinal)))
+                if (!web.IsDisposed && string.Equals(address, web.CoreWebView2.Source, StringComparison.Ordinal))
                     await web.CoreWebView2.ExecuteScriptAsync("(()=>{window.__kcLabelPrintBusy=false;const p=document.querySelector('[data-label-printer]');if(p)p.disabled=false;const b=document.querySelector('[data-print]');if(b)b.disabled=false;const a=document.querySelector('[data-label-advanced]');if(a)a.disabled=!p?.value;})()");
                 if (failure != null)
                     await LabelStatusAsync(web, failure, true);

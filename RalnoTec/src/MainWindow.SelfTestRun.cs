@@ -58,7 +58,7 @@ namespace RalnoTec
             await WaitForAsync("window.__kcInvoice && window.__kcInvoice.document.body.innerText.includes('Produk simulasi desktop')", "58 mm invoice popup");
             await WaitForAsync("window.__kcInvoice.document.querySelector('.metadata strong')?.textContent===document.querySelector('.invoice-meta .mono')?.textContent", "printed number matches the saved invoice");
             steps.Add("Native cashier checkout saves invoice; 58 mm receipt shows the same invoice number in its authenticated child window");
-            var preview = popups[popups.Count - 1] as Form;
+            var preview = popups[popups.Count - 1];
             var popView = preview.Controls[0] as WebView2;
             // The invoice popup is the newest entry in popups, and its WebView2 is the form's
             // first control; nothing may have printed yet, so the submission count must still be
@@ -112,7 +112,7 @@ namespace RalnoTec
             invoiceSelfTestResult = CoreWebView2PrintStatus.Succeeded;
             await view.CoreWebView2.ExecuteScriptAsync("window.__kcInvoice=window.open(document.querySelector('a[href*=\"/api/invoices/\"]').href,'kc-direct-success-test')");
             await WaitForAsync("window.__kcInvoice && window.__kcInvoice.document.body.innerText.includes('Produk simulasi desktop')", "direct-success invoice preview");
-            var resultPreview = popups[popups.Count - 1] as Form;
+            var resultPreview = popups[popups.Count - 1];
             var resultView = resultPreview.Controls[0] as WebView2;
             // Reopening a preview must not submit anything by itself, so the count stays at 2.
             if (invoiceSelfTestSubmissions != 2) throw new InvalidOperationException("Reopening a preview submitted a print request.");

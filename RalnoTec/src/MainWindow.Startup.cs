@@ -278,8 +278,7 @@ namespace RalnoTec {
             // on the next line. The status text is updated so the user sees why startup is slow.
             if (message == "{\"recovering\":true}") {
                 status.Text = "Memulihkan dan memeriksa cadangan toko…";
-                string original = await host.StandardOutput.ReadLineAsync();
-                message = original;
+                message = await host.StandardOutput.ReadLineAsync();
                 cancellation.Token.ThrowIfCancellationRequested();
             }
             // A null line means stdout closed before any ready message, meaning the host exited

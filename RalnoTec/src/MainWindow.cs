@@ -190,7 +190,7 @@ namespace RalnoTec {
                     // A header size of 12 is the older core header with 16-bit dimensions;
                     // anything else must be at least 40 bytes to hold 32-bit width and height. The
                     // header may not claim more bytes than the clipboard block holds.
-                    if ((headerSize != 12 && headerSize < 40) || (long)headerSize > (long)GlobalSize(handle).ToUInt64()) return false;
+                    if ((headerSize != 12 && headerSize < 40) || headerSize > (long)GlobalSize(handle).ToUInt64()) return false;
                     long width, height;
                     if (headerSize == 12) { width = (ushort)Marshal.ReadInt16(data, 4); height = (ushort)Marshal.ReadInt16(data, 6); }
                     else { width = Marshal.ReadInt32(data, 4); height = Math.Abs((long)Marshal.ReadInt32(data, 8)); }

@@ -135,7 +135,7 @@ namespace RalnoTec
                     // renewals, the HTML fetch and the ack.
                     if (claimId == null) claimId = "claim:" + Guid.NewGuid().ToString("N");
                     string response = await Post("api/selling-worker/claim", new { claimId = claimId, installedPrinters = installed, fallbackPrinterName = fallback });
-                    var result = this.json.Deserialize<Dictionary<string, object>>(response);
+                    var result = json.Deserialize<Dictionary<string, object>>(response);
                     object job;
                     if (result.TryGetValue("job", out job) && job != null)
                     {
@@ -190,7 +190,6 @@ namespace RalnoTec
 
         private async Task<object> Print(string name, string invoiceNo, bool renewable)
         {
-            EventHandler<CoreWebView2WebResourceRequestedEventArgs> deny = null;
             // Anonymous-type instance reassigned inside the queued lambda; the catch block reads
             // it to decide whether a failure happened before or after pages could have reached the
             // spooler.
@@ -228,9 +227,8 @@ namespace RalnoTec
                     // Every resource request from the invoice page is answered with an empty 403,
                     // so the loaded HTML can only render what is inline in the document.
                     core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-                    deny = (_, e) => e.Response = environment.CreateWebResourceResponse(
+                    core.WebResourceRequested += (_, e) => e.Response = environment.CreateWebResourceResponse(
                         new MemoryStream(new byte[0]), 403, "Blocked", "Content-Type: text/plain");
-                    core.WebResourceRequested += deny;
                     core.NewWindowRequested += (_, e) => e.Handled = true;
                     core.PermissionRequested += (_, e) => { e.State = CoreWebView2PermissionState.Deny; e.Handled = true; };
                 }
