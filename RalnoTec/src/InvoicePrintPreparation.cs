@@ -183,7 +183,7 @@ namespace RalnoTec
         internal static async Task<PreparedInvoicePrint> PrepareAsync(CoreWebView2 web, CoreWebView2Environment environment, bool selfTest, string expectedPrinter, Action<string> log, CancellationToken cancellation)
         {
             cancellation.ThrowIfCancellationRequested();
-            string raw = await web.ExecuteScriptAsync("(()=>{const meta=name=>document.querySelector('meta[name='+name+']')?.content,receipt=document.querySelector('.invoice'),format=meta('kc-invoice-format'),width=Number(meta('kc-invoice-width-mm'))||(format==='a4'?210:format==='80mm'?80:58);if(receipt&&format!=='a4'){receipt.style.width=width+'mm';receipt.style.maxWidth='none';}return JSON.stringify({document:meta('kc-invoice-document'),printer:meta('kc-invoice-printer')||'',format,width,margin:Number(meta('kc-invoice-margin-mm'))||0,heightMm:Number(meta('kc-invoice-height-mm')),autoHeight:meta('kc-invoice-auto-height')!=='false',height:receipt?.getBoundingClientRect().height});})()");
+            string raw = await web.ExecuteScriptAsync(InvoicePaper.MeasureDocumentScript);
             // ExecuteScriptAsync returns JSON, and the script returns a JSON string, so the
             // payload is decoded twice.
             string payloadText = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<string>(raw);
