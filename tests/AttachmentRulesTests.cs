@@ -3,7 +3,7 @@ using System.IO;
 using RalnoTec;
 using Xunit;
 
-// Rules the clipboard attachment job (J10) rests on: image limits, the resize, and the files a
+// Rules the clipboard attachment job rests on: image limits, the resize, and the files a
 // paste may hand to the page.
 public class AttachmentRulesTests
 {

@@ -173,7 +173,7 @@ public class DesktopJobsTests
         }
     }
 
-    // J12: a Selling sale on the main PC queues a receipt; the desktop's background worker claims
+    // A Selling sale on the main PC queues a receipt; the desktop's background worker claims
     // it and prints it on the configured CUPS printer.
     [Fact]
     public void BackgroundWorkerPrintsASellingReceiptOnTheConfiguredPrinter()
@@ -213,7 +213,7 @@ public class DesktopJobsTests
         }
     }
 
-    // J10: the photo field's Tempel menu answers with what the clipboard gave when Tempel is chosen
+    // The photo field's Tempel menu answers with what the clipboard gave when Tempel is chosen
     // and with a cancel when it is dismissed; a held Ctrl+V pastes at once, without the menu.
     [Fact]
     public void PasteMenuAndHeldCtrlVAnswerThePhotoField()

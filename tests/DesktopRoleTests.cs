@@ -10,7 +10,7 @@ using Xunit;
 
 namespace RalnoTec.Tests
 {
-    // The second PC's rules (J2). Resolve runs against the account-service stand-in on
+    // The second PC's rules. Resolve runs against the account-service stand-in on
     // https://akun.shop-portal.example (stubs/account-service/setup.sh must have run), with
     // commercial-config.json beside the test assembly as DesktopRole reads it.
     public class DesktopRoleTests
@@ -133,7 +133,7 @@ namespace RalnoTec.Tests
             Assert.Throws<InvalidDataException>(() => DesktopRole.CheckOrigin(origin, "KC-0A1B2C3D4E5F", "shop-portal.example"));
         }
 
-        // OfficialDownload takes its host from the configured zone (issue 8).
+        // OfficialDownload takes its host from the configured zone.
         [Theory]
         [InlineData("https://shop-portal.example/unduh/kc-kasir-stok", true)]
         [InlineData("https://shop-portal.example.other.example/unduh/kc-kasir-stok", false)]

@@ -8,7 +8,7 @@ using Windows.Storage;
 using Xunit;
 
 namespace RalnoTec.Tests {
-    // J9: the invoice file the cashier page posts is checked and written to the share cache
+    // The invoice file the cashier page posts is checked and written to the share cache
     // (WriteShareFile), then attached to the window's share package (OpenInvoiceShareSheet).
     public class InvoiceShareTests : IDisposable {
         readonly string data = Path.Combine(Path.GetTempPath(), "share-tests-" + Guid.NewGuid().ToString("N"));

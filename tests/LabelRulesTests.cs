@@ -4,7 +4,7 @@ using System.Reflection;
 using RalnoTec;
 using Xunit;
 
-// Rules the label printing job (J11) rests on: the label document's limits, its text and print
+// Rules the label printing job rests on: the label document's limits, its text and print
 // date, the printable area, and how a fit becomes a review.
 public class LabelRulesTests
 {

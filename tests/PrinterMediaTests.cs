@@ -4,7 +4,7 @@ using System.Linq;
 using RalnoTec;
 using Xunit;
 
-// Media negotiation with the printer driver (J8 invoices, J11 labels), through the stand-in driver
+// Media negotiation with the printer driver (invoices and labels), through the stand-in driver
 // (stubs/printer/libkcprinter.so) and the CUPS queues added by stubs/printer/setup.sh.
 public class PrinterMediaTests
 {

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using RalnoTec;
 using Xunit;
 
-// Rules the invoice printing jobs (J8, J12) rest on: paper geometry, driver bounds, the media
+// Rules the invoice printing jobs rest on: paper geometry, driver bounds, the media
 // choice and its page CSS, and the one-at-a-time printer lane.
 public class PrintingRulesTests
 {
