@@ -95,12 +95,12 @@ namespace RalnoTec
                 // dmFields sits at offset 72 of DEVMODEW. Bit 8 is DM_PAPERWIDTH and bit 4 is
                 // DM_PAPERLENGTH.
                 int fields = Marshal.ReadInt32(devmode, 72);
-                short height = Marshal.ReadInt16(devmode, 82), width = Marshal.ReadInt16(devmode, 80);
-                // Despite its name, `height` holds dmPaperWidth (offset 82) and `width` holds
-                // dmPaperLength (offset 80). The driver's size is used only when its field bit is
-                // set and the value is positive; otherwise the physical size from the DC is used.
-                double chosenWidth = (fields & 8) != 0 && height > 0 ? height / 10.0 : physicalWidth;
-                double chosenHeight = (fields & 4) != 0 && width > 0 ? width / 10.0 : physicalHeight;
+                short paperWidth = Marshal.ReadInt16(devmode, 82), paperLength = Marshal.ReadInt16(devmode, 80);
+                // dmPaperWidth is at offset 82 and dmPaperLength at 80. The driver's size is used
+                // only when its field bit is set and the value is positive; otherwise the physical
+                // size from the DC is used.
+                double chosenWidth = (fields & 8) != 0 && paperWidth > 0 ? paperWidth / 10.0 : physicalWidth;
+                double chosenHeight = (fields & 4) != 0 && paperLength > 0 ? paperLength / 10.0 : physicalHeight;
                 return new InvoiceMediaBounds(chosenWidth, chosenHeight, physicalWidth, physicalHeight,
                     GetDeviceCaps(dc, 112) * 25.4 / hRes, GetDeviceCaps(dc, 113) * 25.4 / vRes,
                     GetDeviceCaps(dc, 8) * 25.4 / hRes, GetDeviceCaps(dc, 10) * 25.4 / vRes);

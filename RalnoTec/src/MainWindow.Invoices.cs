@@ -9,7 +9,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 namespace RalnoTec {
 sealed partial class MainWindow : Form {
- async Task ConfigureWebView() {
+ async Task InstallInvoiceShareBridgeAsync() {
  var core=view.CoreWebView2;core.Settings.IsWebMessageEnabled=true;core.WebMessageReceived+=OnInvoiceShareRequested;
  // The origin is serialized as a JSON string so it lands in the script as a quoted literal. The
  // flag is defined only on the top-level root page of that origin.

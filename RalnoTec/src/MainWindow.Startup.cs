@@ -50,7 +50,7 @@ namespace RalnoTec {
             cancellation.Token.ThrowIfCancellationRequested();
             Configure(view, this, false);
             if (!Secondary) {
-                await ConfigureWebView();
+                await InstallInvoiceShareBridgeAsync();
                 await InstallAttachmentPasteBridgeAsync();
             }
             // The kcDesktop flag is defined only on documents from the app origin, and it is made
