@@ -83,7 +83,7 @@ namespace RalnoTec
                         "Ganti toko pada PC kedua", MessageBoxButtons.YesNo) == DialogResult.Yes &&
                         (!ready || await ConfirmLeaveAsync("mengganti toko")))
                     {
-                        File.Delete(Path.Combine(dataDir, "desktop-role.json"));
+                        File.Delete(Path.Combine(dataDir, DesktopRole.SettingsFile));
                         allowClose = true;
                         Close();
                     }
