@@ -188,7 +188,6 @@ namespace RalnoTec
         internal static DesktopRole Choose(Form owner)
         {
             DesktopRole result = null;
-            FormClosedEventHandler stopSearch = null;
             using (CancellationTokenSource cancel = new CancellationTokenSource())
             using (Form dialog = new Form
             {
@@ -212,7 +211,6 @@ namespace RalnoTec
                 dialog.Controls.Add(flow);
                 dialog.AcceptButton = next;
                 secondary.CheckedChanged += delegate { code.Enabled = secondary.Checked; feedback.Text = ""; if (code.Enabled) code.Focus(); };
-                stopSearch = delegate(object sender, FormClosedEventArgs ignored) { cancel.Cancel(); };
                 next.Click += async delegate
                 {
                     // All inputs are locked during the lookup so the role cannot change while it
@@ -243,7 +241,7 @@ namespace RalnoTec
                         }
                     }
                 };
-                dialog.FormClosed += stopSearch;
+                dialog.FormClosed += delegate { cancel.Cancel(); };
                 dialog.ShowDialog(owner);
                 return result;
             }

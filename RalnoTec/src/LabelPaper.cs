@@ -128,48 +128,48 @@ namespace RalnoTec {
             InvoicePrintQueue.ValidateDirectPrinter(name);
             IntPtr printer;
             if (!OpenPrinter(name, out printer, IntPtr.Zero)) throw new InvalidOperationException("Printer label tidak tersedia.");
-            IntPtr current = IntPtr.Zero, request = IntPtr.Zero;
+            IntPtr requested = IntPtr.Zero, accepted = IntPtr.Zero;
             try {
                 int size = DocumentProperties(IntPtr.Zero, printer, name, IntPtr.Zero, IntPtr.Zero, 0);
                 // 220 is the size of the standard DEVMODE structure. A smaller value cannot hold
                 // the fields written below, and the upper bound limits the allocation.
                 if (size < 220 || size > 1048576) throw new InvalidOperationException("Pengaturan printer label tidak valid.");
-                current = Marshal.AllocHGlobal(size); request = Marshal.AllocHGlobal(size);
+                requested = Marshal.AllocHGlobal(size); accepted = Marshal.AllocHGlobal(size);
                 // Mode 2 fills the buffer with the current defaults. dmSize at offset 68 must
                 // cover the public fields before fixed offsets are written.
-                if (DocumentProperties(IntPtr.Zero, printer, name, request, IntPtr.Zero, 2) != 1 || Marshal.ReadInt16(request, 68) < 220) throw new InvalidOperationException("Pengaturan printer label belum dapat dibaca.");
+                if (DocumentProperties(IntPtr.Zero, printer, name, accepted, IntPtr.Zero, 2) != 1 || Marshal.ReadInt16(accepted, 68) < 220) throw new InvalidOperationException("Pengaturan printer label belum dapat dibaca.");
                 // The baseline copy lets each fallback attempt start from the untouched driver
                 // defaults rather than from a rejected custom size.
-                byte[] baseline = new byte[size]; Marshal.Copy(request, baseline, 0, size); Marshal.Copy(baseline, 0, current, size);
+                byte[] baseline = new byte[size]; Marshal.Copy(accepted, baseline, 0, size); Marshal.Copy(baseline, 0, requested, size);
                 // Orientation, paper size, length and width request the exact label size; the form name is cleared.
-                Marshal.WriteInt32(current, 72, (Marshal.ReadInt32(current, 72) | 0x1 | 0x2 | 0x4 | 0x8) & ~0x10000);
-                Marshal.WriteInt16(current, 76, 1);
+                Marshal.WriteInt32(requested, 72, (Marshal.ReadInt32(requested, 72) | 0x1 | 0x2 | 0x4 | 0x8) & ~0x10000);
+                Marshal.WriteInt16(requested, 76, 1);
                 // Paper size 0x100 is the user-defined size, so the length and width fields decide
                 // the sheet. Sizes above 3276.7 mm overflow the checked cast, but the constructor
                 // limits prevent that.
-                Marshal.WriteInt16(current, 78, 0x100);
-                Marshal.WriteInt16(current, 80, checked((short)Math.Round(paper.HeightMm * 10)));
-                Marshal.WriteInt16(current, 82, checked((short)Math.Round(paper.WidthMm * 10)));
+                Marshal.WriteInt16(requested, 78, 0x100);
+                Marshal.WriteInt16(requested, 80, checked((short)Math.Round(paper.HeightMm * 10)));
+                Marshal.WriteInt16(requested, 82, checked((short)Math.Round(paper.WidthMm * 10)));
                 // Mode 10 sends the request and reads back what the driver actually accepted into
-                // the request buffer, which is what gets measured.
-                if (DocumentProperties(IntPtr.Zero, printer, name, request, current, 10) != 1) throw new InvalidOperationException("Driver belum dapat memeriksa ukuran label.");
-                InvoiceMediaBounds bounds = Bounds(name, request);
+                // `accepted`, which is what gets measured.
+                if (DocumentProperties(IntPtr.Zero, printer, name, accepted, requested, 10) != 1) throw new InvalidOperationException("Driver belum dapat memeriksa ukuran label.");
+                InvoiceMediaBounds bounds = Bounds(name, accepted);
                 if (!paper.Matches(bounds)) {
                     PrinterSettings settings = new PrinterSettings { PrinterName = name };
                     foreach (PaperSize form in settings.PaperSizes) {
                         // The form size is in hundredths of an inch, and a 0.5 mm tolerance allows
                         // for forms defined in inch units.
                         if (form.RawKind <= 0 || form.RawKind > short.MaxValue || Math.Abs(form.Width * 0.254 - paper.WidthMm) > 0.5 || Math.Abs(form.Height * 0.254 - paper.HeightMm) > 0.5) continue;
-                        Marshal.Copy(baseline, 0, current, size);
+                        Marshal.Copy(baseline, 0, requested, size);
                         // Form name, length and width are cleared so only the form's paper-size
                         // index selects the sheet.
-                        Marshal.WriteInt32(current, 72, (Marshal.ReadInt32(current, 72) | 0x1 | 0x2) & ~0x1000C);
-                        Marshal.WriteInt16(current, 76, 1);
-                        Marshal.WriteInt16(current, 78, (short)form.RawKind);
+                        Marshal.WriteInt32(requested, 72, (Marshal.ReadInt32(requested, 72) | 0x1 | 0x2) & ~0x1000C);
+                        Marshal.WriteInt16(requested, 76, 1);
+                        Marshal.WriteInt16(requested, 78, (short)form.RawKind);
                         // A form the driver refuses is skipped, and the search continues with the
                         // next one.
-                        if (DocumentProperties(IntPtr.Zero, printer, name, request, current, 10) != 1) continue;
-                        InvoiceMediaBounds formBounds = Bounds(name, request);
+                        if (DocumentProperties(IntPtr.Zero, printer, name, accepted, requested, 10) != 1) continue;
+                        InvoiceMediaBounds formBounds = Bounds(name, accepted);
                         if (paper.Matches(formBounds)) { bounds = formBounds; break; }
                     }
                 }
@@ -180,8 +180,8 @@ namespace RalnoTec {
             } finally {
                 // The buffers are freed, and the printer closed, on every exit, including the
                 // throws above.
-                if (current != IntPtr.Zero) Marshal.FreeHGlobal(current);
-                if (request != IntPtr.Zero) Marshal.FreeHGlobal(request);
+                if (requested != IntPtr.Zero) Marshal.FreeHGlobal(requested);
+                if (accepted != IntPtr.Zero) Marshal.FreeHGlobal(accepted);
                 ClosePrinter(printer);
             }
         }

@@ -42,7 +42,7 @@ namespace RalnoTec
                     try{if(!host.HasExited)host.StandardInput.Close();}catch{}
                     // Closing stdin asks the data service to stop; the wait runs off the UI
                     // thread, and a service that stays up is only logged, never killed.
-                    Func<bool> wait=WaitForHostExit;var exited=await Task.Run(wait);
+                    var exited=await Task.Run(WaitForHostExit);
                     if(!exited)Log("Layanan data belum berhenti setelah stdin ditutup; tidak dihentikan paksa.");
                     host.Dispose();host=null;
                 }

@@ -83,8 +83,8 @@ namespace RalnoTec {
     string part = index + "-" + sequence++;
     // Only one acknowledgement is pending at a time. The handler that completes it matches both id
     // and part, so a late reply for an earlier chunk cannot release the next one.
-    TaskCompletionSource<bool> ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-    clipboardAck = ready; clipboardAckId = id; clipboardAckSequence = part;
+    TaskCompletionSource<bool> acknowledged = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+    clipboardAck = acknowledged; clipboardAckId = id; clipboardAckSequence = part;
     try {
      string json = new JavaScriptSerializer().Serialize(new { type = "kc-attachment-paste-chunk", id,
       sequence = part, index, name, mime, data = Convert.ToBase64String(chunk, 0, read) });
@@ -92,8 +92,7 @@ namespace RalnoTec {
      // Each chunk gets its own 8-second window. If no acknowledgement arrives, the result becomes
      // false and the whole paste is abandoned instead of sending further parts.
      using (CancellationTokenSource limit = new CancellationTokenSource(8000)) {
-      Action stop = () => ready.TrySetResult(false);
-      using (limit.Token.Register(stop)) if (!await ready.Task)
+      using (limit.Token.Register(() => acknowledged.TrySetResult(false))) if (!await acknowledged.Task)
        throw new InvalidDataException("Tempel dibatalkan karena halaman belum siap.");
      }
     } finally { clipboardAck = null; } } }

@@ -123,8 +123,7 @@ namespace RalnoTec
                     failed = true;
                 }
                 Log("Label print: " + ex.Message);
-                string safe = (submitted ? "Hasil cetak belum dapat dipastikan. Periksa printer sebelum mencoba lagi. " : "Label belum dikirim ke printer. ") + ex.Message;
-                failure = safe;
+                failure = (submitted ? "Hasil cetak belum dapat dipastikan. Periksa printer sebelum mencoba lagi. " : "Label belum dikirim ke printer. ") + ex.Message;
                 if (output != null) steps.Add("Native label print error: " + ex.Message);
             }
             try

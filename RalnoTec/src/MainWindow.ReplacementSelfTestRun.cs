@@ -35,13 +35,13 @@ namespace RalnoTec {
             if (!DesktopRole.OfficialDownload("https://shop-portal.example/unduh/kc-kasir-stok") || DesktopRole.OfficialDownload("https://shop-portal.example.other.example/unduh/kc-kasir-stok")) throw new Exception("Download origin mismatch");
             steps.Add("Saved PC role bound to the correct store, native download allowlist and secondary folder checked");
 
-            TcpListener port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
             int gatewayPort;
             // Binding to port 0 lets the OS pick a free loopback port; the listener is stopped at
             // once so the store gateway can take that port. Another process could claim it in
             // between.
-            try { gatewayPort = ((IPEndPoint)port.LocalEndpoint).Port; } finally { port.Stop(); }
+            try { gatewayPort = ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
             await WaitForAsync("document.querySelector('input[name=username]')", "owner setup");
             // The script runs in the primary store page and reports back through
             // window.testResult, because ExecuteScriptAsync does not await the async body. Every

@@ -99,11 +99,11 @@ namespace RalnoTec
             steps.Add("Opening preview does not print; simulated direct print keeps it open; direct printer failure remains visible and rapid duplicate clicks submit only once");
             // The main page's address, a sentinel global and a serialized cart are saved so that
             // closing the invoice can be shown not to reload or replace the cashier.
-            var cartBeforeReturn = view.CoreWebView2.Source;
+            var sourceBeforeReturn = view.CoreWebView2.Source;
             await view.CoreWebView2.ExecuteScriptAsync("window.__kcReturnSentinel='cashier-retained';window.__kcCartBeforeReturn=JSON.stringify([...state.cart])");
             await popView.CoreWebView2.ExecuteScriptAsync("[...document.querySelectorAll('.toolbar a,.toolbar button')].find(button=>button.textContent.trim()==='Tutup').click()");
             await WaitForAsync("window.__kcInvoice.closed", "invoice return closes popup");
-            if (popups.Contains(preview) || view.CoreWebView2.Source != cartBeforeReturn ||
+            if (popups.Contains(preview) || view.CoreWebView2.Source != sourceBeforeReturn ||
                 await view.CoreWebView2.ExecuteScriptAsync("window.__kcReturnSentinel==='cashier-retained'&&JSON.stringify([...state.cart])===window.__kcCartBeforeReturn") != "true")
                 throw new InvalidOperationException("Return from invoice replaced or duplicated the cashier.");
             steps.Add("Return to cashier closes only the invoice popup and retains the existing main page and cart");
@@ -123,7 +123,7 @@ namespace RalnoTec
             await Task.Delay(200);
             // The main page source, sentinel and cart must match the values saved before the first
             // return.
-            if (invoiceSelfTestSubmissions != 3 || resultPreview.IsDisposed || !popups.Contains(resultPreview) || view.CoreWebView2.Source != cartBeforeReturn ||
+            if (invoiceSelfTestSubmissions != 3 || resultPreview.IsDisposed || !popups.Contains(resultPreview) || view.CoreWebView2.Source != sourceBeforeReturn ||
                 await view.CoreWebView2.ExecuteScriptAsync("window.__kcReturnSentinel==='cashier-retained'&&JSON.stringify([...state.cart])===window.__kcCartBeforeReturn") != "true")
                 throw new InvalidOperationException("Successful direct print duplicated submission or changed the main cashier.");
             steps.Add("Simulated successful direct printing keeps the preview visible; a second rapid click cannot print twice and the main cashier/cart stay intact");

@@ -287,17 +287,17 @@ namespace RalnoTec {
                 throw new InvalidOperationException("Layanan data berhenti saat mulai. Periksa desktop-error.log di folder data.");
             }
             var payload = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(message);
-            object ready;
-            object value;
+            object readyValue;
+            object url;
             // The host must send ready set to the boolean true and a url. Otherwise its error
             // field, if present, becomes the message shown to the user.
-            if (!payload.TryGetValue("ready", out ready) || !(ready is bool) || !((bool)ready)
-                || !payload.TryGetValue("url", out value)) {
+            if (!payload.TryGetValue("ready", out readyValue) || !(readyValue is bool) || !((bool)readyValue)
+                || !payload.TryGetValue("url", out url)) {
                 throw new InvalidOperationException(payload.ContainsKey("error")
                     ? Convert.ToString(payload["error"]) : "Layanan data memberikan respons yang tidak sesuai.");
             }
             Uri candidate;
-            if (!Uri.TryCreate(Convert.ToString(value), UriKind.Absolute, out candidate)
+            if (!Uri.TryCreate(Convert.ToString(url), UriKind.Absolute, out candidate)
                 || candidate.Scheme != "http" || candidate.Host != "127.0.0.1"
                 || candidate.UserInfo.Length != 0 || candidate.AbsolutePath != "/"
                 || candidate.Query.Length != 0 || candidate.Fragment.Length != 0) {
