@@ -326,11 +326,7 @@ namespace RalnoTec {
                 IntPtr result = interop.GetForWindow(Handle, ref managerId);
                 try { shareManager = (Windows.ApplicationModel.DataTransfer.DataTransferManager)Marshal.GetObjectForIUnknown(result); }
                 finally { Marshal.Release(result); }
-                shareManager.DataRequested += (sender, args) => {
-                    Windows.Storage.StorageFile selected = sharedInvoice;
-                    if (selected == null) { args.Request.FailWithDisplayText("Buka kembali faktur yang ingin dibagikan."); return; }
-                    AttachInvoice(args.Request.Data, selected);
-                };
+                shareManager.DataRequested += TransferInvoice;
             }
             sharedInvoice = invoice;
             // When output is set, the share sheet is not shown. The package is built and checked
